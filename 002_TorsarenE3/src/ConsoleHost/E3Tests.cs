@@ -1,0 +1,6 @@
+namespace Torsaren.E3.ConsoleHost;
+
+public static class E3Tests
+{
+    public static int Run() { return 1; }
+}

@@ -1,0 +1,93 @@
+using System.Collections.Generic;
+
+namespace Torsaren.E3.Crestron.Core
+{
+    public interface IDeviceAdapter
+    {
+        AdapterFamily Family { get; }
+        CapabilitySet CreateCapabilities(string model);
+        ApiRequest Build(DeviceOperation operation, JsonValue arguments, AuthContext auth);
+        AdapterResult Parse(DeviceOperation operation, TransportResponse response, AuthContext auth);
+        void Apply(DeviceOperation operation, AdapterResult result, CanonicalState state);
+    }
+
+    /// <summary>
+    /// Adapters whose device says, before any login, whether authentication is enabled.
+    /// ParseAuthenticationPolicy answers with data {"enabled": bool}.
+    /// </summary>
+    public interface IAuthenticationPolicyAdapter
+    {
+        ApiRequest BuildAuthenticationPolicy();
+        AdapterResult ParseAuthenticationPolicy(TransportResponse response, AuthContext auth);
+    }
+
+    public abstract class DeviceAdapterBase : IDeviceAdapter
+    {
+        public abstract AdapterFamily Family { get; }
+        /// <summary>The state this adapter last applied a result to.</summary>
+        public CanonicalState LastState { get; protected set; }
+        public abstract CapabilitySet CreateCapabilities(string model);
+        public abstract ApiRequest Build(DeviceOperation op, JsonValue arguments, AuthContext auth);
+        /// <summary>Maps the decoded body and HTTP status to a result; Data holds the payload.</summary>
+        protected abstract AdapterResult ParseEnvelope(JsonValue root, int code);
+        /// <summary>Stores the login's token and expiry in auth, or turns the result into a failure.</summary>
+        protected abstract void ParseAuthentication(JsonValue data, AuthContext auth, AdapterResult result);
+
+        /// <summary>
+        /// Transport failures first (timeout, TLS, no answer), then the body as JSON, then the
+        /// family's envelope, then the login's token on a successful Authenticate.
+        /// </summary>
+        public virtual AdapterResult Parse(DeviceOperation op, TransportResponse response, AuthContext auth)
+        {
+            if (response == null) return Failure(CanonicalError.Offline, "Device did not answer.");
+            if (response.TimedOut) return Failure(CanonicalError.NetworkTimeout, "Device request timed out.");
+            if (response.TlsFailure) return Failure(CanonicalError.TlsError, "TLS connection to the device failed.");
+            if (!string.IsNullOrEmpty(response.ErrorMessage) || response.StatusCode == 0)
+                return Failure(CanonicalError.Offline, string.IsNullOrEmpty(response.ErrorMessage) ? "Device did not answer." : response.ErrorMessage);
+            JsonValue root;
+            if (string.IsNullOrEmpty(response.Body) || response.Body.Trim().Length == 0) root = JsonValue.Null();
+            else
+            {
+                try { root = JsonValue.Parse(response.Body); }
+                catch (System.FormatException) { return Failure(CanonicalError.ParseError, "Device response is not valid JSON."); }
+            }
+            AdapterResult result = ParseEnvelope(root, response.StatusCode);
+            if (result.Success && op == DeviceOperation.Authenticate) ParseAuthentication(result.Data, auth, result);
+            return result;
+        }
+
+        /// <summary>
+        /// Records the attempt on the state, then serves the generic reads through the hooks:
+        /// device info, work mode, presets and outputs.
+        /// </summary>
+        public virtual void Apply(DeviceOperation op, AdapterResult r, CanonicalState s)
+        {
+            LastState = s; s.Adapter = Family; s.Capabilities = CreateCapabilities(s.Device.Model); s.Revision++;
+            if (!r.Success) { s.Error = r.Error; s.ErrorMessage = r.Message; return; }
+            s.Error = CanonicalError.None; s.ErrorMessage = string.Empty;
+            switch (op)
+            {
+                case DeviceOperation.Authenticate: s.Authenticated = true; break;
+                case DeviceOperation.GetDeviceInfo: ApplyDeviceInfo(r.Data, s.Device); s.Capabilities = CreateCapabilities(s.Device.Model); break;
+                case DeviceOperation.GetWorkMode: s.Mode = ReadMode(r.Data); break;
+                case DeviceOperation.GetPresets: ReplacePresets(r.Data, s.Presets); break;
+                case DeviceOperation.GetOutputs: ReplaceOutputs(r.Data, s.Outputs); break;
+            }
+        }
+
+        protected virtual void ApplyDeviceInfo(JsonValue data, DeviceInfo info) { }
+        protected virtual WorkMode ReadMode(JsonValue data) { return WorkMode.Unknown; }
+        protected virtual void ReplacePresets(JsonValue data, IList<PresetInfo> presets) { }
+        protected virtual void ReplaceOutputs(JsonValue data, IList<OutputInfo> outputs) { }
+
+        protected static AdapterResult Success(JsonValue data)
+        {
+            return new AdapterResult { Success = true, Error = CanonicalError.None, Message = string.Empty, Data = data ?? JsonValue.Null() };
+        }
+
+        protected static AdapterResult Failure(CanonicalError error, string message)
+        {
+            return new AdapterResult { Success = false, Error = error, Message = message ?? string.Empty, Data = JsonValue.Null() };
+        }
+    }
+}
