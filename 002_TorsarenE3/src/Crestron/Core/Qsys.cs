@@ -1,17 +1,15 @@
 namespace Torsaren.E3.Crestron.Core
 {
-    public static class QsysProjection
+    public static partial class QsysProjection
     {
         public static string ReadField(CanonicalState state, string section, string field) { return string.Empty; }
         public static string ReportedSerial(JsonValue deviceInfo) { return string.Empty; }
-        public static JsonValue Window(JsonValue decoder) { return JsonValue.Null(); }
-        public static JsonValue DecoderSource(JsonValue decoder) { return JsonValue.Null(); }
     }
 
-    public static class QsysOperations
+    public static partial class QsysOperations
     {
         public static bool Supports(AdapterFamily family, DeviceOperation op) { return false; }
-        public static bool Verify(DeviceOperation op, JsonValue arguments, JsonValue readback, CanonicalState state) { return false; }
+        public static bool Verify(DeviceOperation op, JsonValue arguments, JsonValue readback, CanonicalState state) { return VerifyOutput(op, arguments, readback, state); }
         public static bool Contains(JsonValue actual, JsonValue expected) { return false; }
     }
 
