@@ -9,6 +9,8 @@ namespace Torsaren.DeviceStub;
 public sealed partial class N50N60Device : StubDevice
 {
     private readonly string _token = Guid.NewGuid().ToString("N");
+    /// <summary>"encode" or "decode": read by the work-mode path here, written by SetWorkMode on the generic side.</summary>
+    private string _mode = "encode";
 
     public N50N60Device(StubOptions options) : base(options) { }
 
