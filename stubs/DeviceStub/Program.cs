@@ -13,9 +13,7 @@ public static class Program
         if (options.Port == 0) options.Port = 8080;
         await using var server = await StubServer.StartAsync(options);
         Console.WriteLine($"{options.Family} stand-in listening on {(options.Https ? "https" : "http")}://{server.Endpoint} (user {options.Username})");
-        var stop = new TaskCompletionSource();
-        Console.CancelKeyPress += (_, e) => { e.Cancel = true; stop.TrySetResult(); };
-        await stop.Task;
+        await server.WaitForShutdown();
         return 0;
     }
 }

@@ -78,6 +78,9 @@ public sealed class StubServer : IAsyncDisposable
         return X509CertificateLoader.LoadPkcs12(made.Export(X509ContentType.Pfx), null);
     }
 
+    /// <summary>Ends on Ctrl+C or SIGTERM.</summary>
+    public Task WaitForShutdown() => _app.WaitForShutdownAsync();
+
     public async ValueTask DisposeAsync() { await _app.StopAsync(); await _app.DisposeAsync(); }
 }
 
