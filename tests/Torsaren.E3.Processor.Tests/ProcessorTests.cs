@@ -3,6 +3,7 @@ using System.Net.Sockets;
 using Torsaren.DeviceStub;
 using Torsaren.E3.Crestron.Core;
 using Torsaren.E3.Crestron.Runtime;
+using Torsaren.E3.Tests;
 using Xunit;
 
 namespace Torsaren.E3.Processor.Tests;
@@ -12,15 +13,15 @@ public class ProcessorTests
     [Fact]
     public async Task E3SessionRunsOnTheProcessorBuild()
     {
-        await using var rig = await ProcessorRig.Start("E3");
+        await using var rig = await Rig.Start("E3");
         await rig.Connect("E3");
-        await ProcessorRig.Until(() => rig.Bridge.E3Text("info.version.product") == "E3");
+        await Rig.Until(() => rig.Bridge.E3Text("info.version.product") == "E3");
         Assert.Equal(1, (await rig.Run(() => rig.Bridge.E3Rename("E3-HALL"))).Success);
         Assert.Equal("E3-HALL", rig.Bridge.E3Text("hostname"));
         rig.Bridge.E3Select(1, 1);
         Assert.Equal(1, (await rig.Run(() => rig.Bridge.E3ApplyVideo("H265", "VBR", "6000", "1920", "1080", "30", 60))).Success);
 
-        await using var wrong = await ProcessorRig.Start("E3");
+        await using var wrong = await Rig.Start("E3");
         await wrong.Connect("E3", password: "wrong", phase: (ushort)ConnectionPhase.AuthFailed);
         Assert.Equal((ushort)CanonicalError.AuthFailed, wrong.Error);
     }

@@ -1,3 +1,4 @@
+using Torsaren.E3.Tests;
 using Xunit;
 
 namespace Torsaren.E3.Processor.Tests;
@@ -8,15 +9,15 @@ public class RealtimeTests
     public async Task CodecTelemetryGoesLiveThenStaleThenDisabled()
     {
         // The stand-in pushes for 8 s, then stays connected and silent.
-        await using var rig = await ProcessorRig.Start("N50N60", "--telemetry-seconds", "8");
+        await using var rig = await Rig.Start("N50N60", "--telemetry-seconds", "8");
         var b = rig.Bridge;
         await rig.Connect("Auto");
         b.SetRealtimeEnabled(1);
-        await ProcessorRig.Until(() => b.GetFeedback("RealtimeStatus") == "Live codec WebSocket" && b.GetFeedback("hbConnections") == "2");
+        await Rig.Until(() => b.GetFeedback("RealtimeStatus") == "Live codec WebSocket" && b.GetFeedback("hbConnections") == "2");
         Assert.Equal(("1", "1920x1080", "4:2:2"), (b.GetFeedback("RealtimeFresh"), b.GetFeedback("hbResolution"), b.GetFeedback("hbColorFormat")));
-        await ProcessorRig.Until(() => b.GetFeedback("RealtimeFresh") == "0", 70000);
+        await Rig.Until(() => b.GetFeedback("RealtimeFresh") == "0", 70000);
         Assert.Equal(("", "120000000"), (b.GetFeedback("hbResolution"), b.GetFeedback("hbBitrateBps")));
-        await ProcessorRig.Until(() => b.GetFeedback("RealtimeStatus") == "HTTP polling (codec telemetry stale)");
+        await Rig.Until(() => b.GetFeedback("RealtimeStatus") == "HTTP polling (codec telemetry stale)");
         b.SetRealtimeEnabled(0);
         Assert.Equal("HTTP polling (codec WebSocket disabled)", b.GetFeedback("RealtimeStatus"));
     }

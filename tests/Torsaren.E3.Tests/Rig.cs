@@ -1,13 +1,17 @@
 using Torsaren.DeviceStub;
+using Torsaren.E3.Crestron.Runtime;
+#if !PROCESSOR
 using Torsaren.E3.ConsoleHost;
 using Torsaren.E3.Crestron.Core;
-using Torsaren.E3.Crestron.Runtime;
+#endif
 
 namespace Torsaren.E3.Tests;
 
 /// <summary>
 /// A device stand-in on a free loopback port and an E3RuntimeBridge joined as the ConsoleHost
 /// joins it: E3Runtime.Initialize, then SessionRegistry.Initialize with PortableHttpTransport.
+/// The processor tests link this file with PROCESSOR defined: there the bridge's constructor
+/// initializes the processor E3Runtime, as a SIMPL+ program does, and 001's transport is used.
 /// </summary>
 public sealed class Rig : IAsyncDisposable
 {
@@ -18,11 +22,13 @@ public sealed class Rig : IAsyncDisposable
     public volatile bool Authenticated;
     public string Adapter = "";
 
+#if !PROCESSOR
     static Rig()
     {
         E3Runtime.Initialize();
         SessionRegistry.Initialize(new TransportFactory(() => new PortableHttpTransport()), new SystemClock());
     }
+#endif
 
     /// <summary>Starts the family's stand-in with extra arguments such as "--model", "N6", and attaches a new session key.</summary>
     public static async Task<Rig> Start(string family, params string[] arguments)

@@ -60,17 +60,10 @@ namespace Torsaren.E3.Crestron.Core
             if (c.NumberValue != 0) return Failure(c.AsInt(0) == 409 ? CanonicalError.DeviceBusy : CanonicalError.ApiError, root.Get("msg").AsString("Recorder reported an error."));
             return Success(root.Get("data"));
         }
-        protected override void ParseAuthentication(JsonValue d, AuthContext auth, AdapterResult r)
-        {
-            var token = d.Get("token").AsString("");
-            if (token.Length == 0) { auth.Clear(); r.Success = false; r.Error = CanonicalError.AuthFailed; r.Message = "Login returned no access token."; }
-            else { auth.Token = token; auth.ExpiresAtUnixSeconds = new SystemClock().UnixSeconds + System.Math.Max(1, d.Get("expires_in").AsInt(1800)); }
-            r.Data = JsonValue.Null();
-        }
         public override AdapterResult Parse(DeviceOperation op, TransportResponse response, AuthContext auth)
         {
             var r = base.Parse(op, response, auth);
-            if (!r.Success) { if (op == DeviceOperation.Authenticate) { auth.Clear(); if (r.Error == CanonicalError.ApiError || r.Error == CanonicalError.CommandRejected || r.Error == CanonicalError.TokenExpired) r.Error = CanonicalError.AuthFailed; } return r; }
+            if (!r.Success) return r;
             var d = r.Data; bool ok = true;
             if (op == DeviceOperation.GetRecordChannels || op == DeviceOperation.GetSources) ok = d.Kind == JsonKind.Array;
             if (op == DeviceOperation.GetRecordState) ok = d.Get("recording").Kind != JsonKind.Null;

@@ -30,14 +30,36 @@ namespace Torsaren.E3.Crestron.Core
         public abstract ApiRequest Build(DeviceOperation op, JsonValue arguments, AuthContext auth);
         /// <summary>Maps the decoded body and HTTP status to a result; Data holds the payload.</summary>
         protected abstract AdapterResult ParseEnvelope(JsonValue root, int code);
-        /// <summary>Stores the login's token and expiry in auth, or turns the result into a failure.</summary>
-        protected abstract void ParseAuthentication(JsonValue data, AuthContext auth, AdapterResult result);
+        /// <summary>
+        /// Stores the login's token and its lifetime ("expires_in", else "access_expires_in", in
+        /// seconds) in auth, or turns the result into AuthFailed when no token came back.
+        /// </summary>
+        protected virtual void ParseAuthentication(JsonValue data, AuthContext auth, AdapterResult result)
+        {
+            var token = data.Get("token").AsString("");
+            if (token.Length == 0) { auth.Clear(); result.Success = false; result.Error = CanonicalError.AuthFailed; result.Message = "Login returned no access token."; }
+            else { auth.Token = token; auth.ExpiresAtUnixSeconds = new SystemClock().UnixSeconds + System.Math.Max(1, data.Get("expires_in").AsInt(data.Get("access_expires_in").AsInt(1800))); }
+            result.Data = JsonValue.Null();
+        }
 
         /// <summary>
         /// Transport failures first (timeout, TLS, no answer), then the body as JSON, then the
-        /// family's envelope, then the login's token on a successful Authenticate.
+        /// family's envelope, then the login's token on a successful Authenticate. A failed login
+        /// clears the session, and a login the device answered and refused is AuthFailed.
         /// </summary>
         public virtual AdapterResult Parse(DeviceOperation op, TransportResponse response, AuthContext auth)
+        {
+            AdapterResult result = Decode(op, response, auth);
+            if (!result.Success && op == DeviceOperation.Authenticate)
+            {
+                auth.Clear();
+                if (result.Error == CanonicalError.CommandRejected || result.Error == CanonicalError.TokenExpired
+                    || result.Error == CanonicalError.ApiError || result.Error == CanonicalError.InvalidParameter) result.Error = CanonicalError.AuthFailed;
+            }
+            return result;
+        }
+
+        private AdapterResult Decode(DeviceOperation op, TransportResponse response, AuthContext auth)
         {
             if (response == null) return Failure(CanonicalError.Offline, "Device did not answer.");
             if (response.TimedOut) return Failure(CanonicalError.NetworkTimeout, "Device request timed out.");

@@ -41,25 +41,6 @@ namespace Torsaren.E3.Crestron.Core
             return Success(root.Get("data"));
         }
 
-        protected override void ParseAuthentication(JsonValue d, AuthContext auth, AdapterResult r)
-        {
-            var token = d.Get("token").AsString("");
-            if (token.Length == 0) { auth.Clear(); r.Success = false; r.Error = CanonicalError.AuthFailed; r.Message = "Login returned no access token."; }
-            else { auth.Token = token; auth.ExpiresAtUnixSeconds = new SystemClock().UnixSeconds + System.Math.Max(1, d.Get("access_expires_in").AsInt(1800)); }
-            r.Data = JsonValue.Null();
-        }
-
-        public override AdapterResult Parse(DeviceOperation op, TransportResponse response, AuthContext auth)
-        {
-            var r = base.Parse(op, response, auth);
-            if (!r.Success && op == DeviceOperation.Authenticate)
-            {
-                auth.Clear();
-                if (r.Error == CanonicalError.ApiError || r.Error == CanonicalError.TokenExpired || r.Error == CanonicalError.CommandRejected) r.Error = CanonicalError.AuthFailed;
-            }
-            return r;
-        }
-
         public override void Apply(DeviceOperation op, AdapterResult r, CanonicalState s)
         {
             base.Apply(op, r, s);

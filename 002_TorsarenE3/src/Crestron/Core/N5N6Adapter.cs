@@ -81,26 +81,10 @@ namespace Torsaren.E3.Crestron.Core
             return Success(root.Get("result"));
         }
 
-        protected override void ParseAuthentication(JsonValue d, AuthContext auth, AdapterResult r)
-        {
-            var token = d.Get("token").AsString("");
-            if (token.Length == 0) { auth.Clear(); r.Success = false; r.Error = CanonicalError.AuthFailed; r.Message = "Login returned no token."; }
-            else { auth.Token = token; auth.ExpiresAtUnixSeconds = new SystemClock().UnixSeconds + System.Math.Max(1, d.Get("expires_in").AsInt(3600)); }
-            r.Data = JsonValue.Null();
-        }
-
         public override AdapterResult Parse(DeviceOperation op, TransportResponse response, AuthContext auth)
         {
             var r = base.Parse(op, response, auth);
-            if (!r.Success)
-            {
-                if (op == DeviceOperation.Authenticate)
-                {
-                    auth.Clear();
-                    if (r.Error == CanonicalError.ApiError || r.Error == CanonicalError.TokenExpired || r.Error == CanonicalError.CommandRejected) r.Error = CanonicalError.AuthFailed;
-                }
-                return r;
-            }
+            if (!r.Success) return r;
             // A preset list in neither form counts as unparsed, which makes the read eligible for
             // the legacy retry.
             if (op == DeviceOperation.GetPresets && r.Data.Kind != JsonKind.Array && r.Data.Get("items").Kind != JsonKind.Array)

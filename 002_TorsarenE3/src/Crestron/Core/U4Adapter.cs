@@ -97,23 +97,10 @@ namespace Torsaren.E3.Crestron.Core
             return Success(root.Get("data"));
         }
 
-        protected override void ParseAuthentication(JsonValue d, AuthContext auth, AdapterResult r)
-        {
-            var token = d.Get("token").AsString("");
-            if (token.Length == 0) { auth.Clear(); r.Success = false; r.Error = CanonicalError.AuthFailed; r.Message = "Login returned no access token."; }
-            // DeviceSession renews the token 60 s before this expiry.
-            else { auth.Token = token; auth.ExpiresAtUnixSeconds = new SystemClock().UnixSeconds + System.Math.Max(1, d.Get("expires_in").AsInt(1800)); }
-            r.Data = JsonValue.Null();
-        }
-
         public override AdapterResult Parse(DeviceOperation op, TransportResponse response, AuthContext auth)
         {
             var r = base.Parse(op, response, auth);
-            if (!r.Success)
-            {
-                if (op == DeviceOperation.Authenticate) { auth.Clear(); if (r.Error == CanonicalError.CommandRejected || r.Error == CanonicalError.TokenExpired || r.Error == CanonicalError.InvalidParameter) r.Error = CanonicalError.AuthFailed; }
-                return r;
-            }
+            if (!r.Success) return r;
             var d = r.Data; bool ok = true;
             if (op == DeviceOperation.GetDeviceInfo || op == DeviceOperation.GetWorkMode) ok = d.Get("model").AsString("") == "U4";
             if (op == DeviceOperation.GetOutputs || op == DeviceOperation.GetOutputAudio || op == DeviceOperation.GetPresets) ok = d.Kind == JsonKind.Array;
