@@ -1,3 +1,4 @@
+// Device stand-in: the Cube R1 recorder (no hardware here).
 using System.Text.Json.Nodes;
 
 namespace Torsaren.DeviceStub;

@@ -1,3 +1,4 @@
+// Device stand-in: the D350 multiview processor (no hardware here).
 using System.Text.Json.Nodes;
 
 namespace Torsaren.DeviceStub;

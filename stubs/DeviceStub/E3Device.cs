@@ -1,3 +1,4 @@
+// Device stand-in: the E3 encoder (no hardware here).
 using System.Text.Json.Nodes;
 
 namespace Torsaren.DeviceStub;

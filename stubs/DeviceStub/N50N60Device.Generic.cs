@@ -1,3 +1,4 @@
+// Device stand-in: the N50/N60 encoder-decoder, decoder and generic side (no hardware here).
 using System.Text.Json.Nodes;
 
 namespace Torsaren.DeviceStub;

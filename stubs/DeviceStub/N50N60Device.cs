@@ -1,3 +1,4 @@
+// Device stand-in: the N50/N60 encoder-decoder, encoder side (no hardware here).
 using System.Globalization;
 using System.Net.WebSockets;
 using System.Text;

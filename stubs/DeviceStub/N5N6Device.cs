@@ -1,3 +1,4 @@
+// Device stand-in: the N5/N6 encoder-decoder (no hardware here).
 using System.Globalization;
 using System.Text.Json;
 using System.Text.Json.Nodes;

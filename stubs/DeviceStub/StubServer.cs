@@ -1,3 +1,4 @@
+// Device stand-in program: the loopback HTTP(S) server and the base of every family device.
 using System.Net;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;

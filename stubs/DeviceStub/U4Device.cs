@@ -1,3 +1,4 @@
+// Device stand-in: the U4 single-window decoder dock (no hardware here).
 using System.Text.Json.Nodes;
 
 namespace Torsaren.DeviceStub;
