@@ -32,8 +32,9 @@ bridge.Configure(args[0], args[1], args[2], "en", tls, tls, args.Length > 3 ? ar
 bridge.Connect();
 for (string line; (line = Console.ReadLine()) != null;)
 {
-    string[] words = line.Trim().Split(' ', 2, StringSplitOptions.RemoveEmptyEntries);
-    if (words.Length == 0) continue;
+    // The text after the last separating space is kept, even when it is empty.
+    string[] words = line.TrimStart().Split(' ', 2);
+    if (words[0].Length == 0) continue;
     if (words[0] == "wait") { Thread.Sleep((int)(double.Parse(words[1], CultureInfo.InvariantCulture) * 1000)); continue; }
     var method = typeof(E3RuntimeBridge).GetMethods().FirstOrDefault(m => m.Name == words[0] && m.DeclaringType == typeof(E3RuntimeBridge));
     if (method == null) { Console.WriteLine(words[0] + ": no such bridge call"); continue; }

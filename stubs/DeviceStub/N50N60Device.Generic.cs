@@ -75,7 +75,7 @@ public sealed partial class N50N60Device
                 _mode = mode;
                 return Restarted(3);
             case "/api/systemctrl/system/reboot": return Restarted(3);
-            case "/api/systemctrl/system/factory_reset": _g = Defaults(); _mode = "encode"; return Restarted(3);
+            case "/api/systemctrl/system/factory_reset": _g = Defaults(); _mode = "encode"; EncoderDefaults(); return Restarted(3);
             case "/api/systemctrl/network/config":
                 if (!post) return g["network"].DeepClone();
                 Write(g["network"], body);
@@ -85,10 +85,12 @@ public sealed partial class N50N60Device
                 bool recording = (bool)g["record"]["recording"];
                 return new JsonObject { ["cpu"] = (decoding ? 34 : 27) + (recording ? 8 : 0), ["memory"] = 41, ["disk"] = recording ? 13 : 12, ["temperature"] = 47, ["maintenance"] = g["maintenance"]["enable"].DeepClone() };
             case "/api/codec/encoder/status":
+                var running = new[] { "hb", "hx", "net" }.Where(b => !decoding && Running(b)).ToArray();
                 return new JsonObject
                 {
-                    ["signal"] = true, ["source"] = "HDMI", ["resolution"] = "1920x1080", ["frame_rate"] = "60", ["codec"] = "SpeedHQ", ["bitrate"] = decoding ? 0 : 48000,
-                    ["ndi_hb"] = !decoding, ["ndi_hx"] = !decoding, ["connections"] = decoding ? 0 : 2, ["status"] = decoding ? "idle" : "encoding"
+                    ["signal"] = Signal, ["source"] = _source.ToUpperInvariant(), ["resolution"] = Signal ? "1920x1080" : "", ["frame_rate"] = Signal ? "60" : "",
+                    ["codec"] = running.Length > 0 ? Codec(running[0]) : "", ["bitrate"] = running.Sum(Kbps), ["ndi_hb"] = running.Contains("hb"), ["ndi_hx"] = running.Contains("hx"),
+                    ["connections"] = running.Sum(Connections), ["status"] = running.Length > 0 ? "encoding" : "idle"
                 };
             case "/api/codec/tally": return post ? Write(g["tally"], body) : g["tally"].DeepClone();
             case "/api/record/status": return g["record"].DeepClone();
@@ -98,11 +100,12 @@ public sealed partial class N50N60Device
                 return new JsonObject();
             case "/api/decoder/status":
                 bool online = decoding && (bool)source["online"];
+                var row = source.DeepClone(); row["warning"] = decoding && !online ? "Source offline" : "";
                 return new JsonObject
                 {
-                    ["status"] = !decoding ? "idle" : online ? "playing" : "no signal", ["warning"] = decoding && !online ? "Source offline" : "",
+                    ["status"] = !decoding ? "idle" : online ? "playing" : "no signal",
                     ["preset_id"] = g["preset"].DeepClone(),
-                    ["window"] = new JsonObject { ["id"] = 0, ["output_audio_gain"] = g["gain"].DeepClone(), ["source"] = source.DeepClone() }
+                    ["window"] = new JsonObject { ["id"] = 0, ["output_audio_gain"] = g["gain"].DeepClone(), ["source"] = row }
                 };
             case "/api/decoder/source":
                 if (Find(g["sources"], id) == null) return Refuse("Unknown source.");

@@ -12,7 +12,7 @@ namespace Torsaren.DeviceStub;
 /// capture, NDI HB/HX names and encoders with their status, Net encoder, audio input and encoders),
 /// streams, runtime, identity, and the codec telemetry WebSocket at /api_event/codec/websocket/ws.
 /// The HDMI input has signal, SDI has none. The decoder and generic side is in
-/// N50N60Device.Generic.cs. Settings: --model (N60), --hostname, --serial none (device info without
+/// N50N60Device.Generic.cs. Settings: --model (N60), --serial none (device info without
 /// its serial; the serial read still answers), --telemetry-seconds N (each WebSocket connection
 /// pushes telemetry for N seconds, then stays open and silent, as a stalled codec would).
 /// </summary>
@@ -25,34 +25,42 @@ public sealed partial class N50N60Device : StubDevice
     private static readonly string[] EncodeModes = { "hb", "hx", "hb_hx", "hb_net", "hx_net" };
     private readonly string _model, _serial;
     private readonly bool _serialInInfo;
-    private string _hostname, _encodeMode = "hb_net", _source = "hdmi";
+    private string _hostname, _encodeMode, _source;
     /// <summary>The sections a POST merges its fields into, by path under /api/codec/.</summary>
-    private readonly Dictionary<string, JsonObject> _sections = new()
+    private Dictionary<string, JsonObject> _sections;
+    private JsonArray _audioEncoders, _streams;
+
+    /// <summary>The starting encoder side, which a factory reset restores.</summary>
+    private void EncoderDefaults()
     {
-        ["ndi/hb/config"] = new() { ["channel_name"] = "HB-1", ["group"] = "public", ["connection"] = "tcp", ["bind_audio"] = "pcm" },
-        ["ndi/hx/config"] = new() { ["channel_name"] = "HX-1", ["group"] = "public", ["connection"] = "udp", ["bind_audio"] = "aac" },
-        ["ndi/hb/venc"] = new() { ["enable"] = true, ["video_codec"] = "SpeedHQ", ["target_bitrate"] = 120000, ["color_depth"] = 8, ["yuv"] = "4:2:2" },
-        ["ndi/hx/venc"] = new() { ["enable"] = true, ["mode_version"] = 1, ["hx_version"] = 2, ["target_bitrate"] = 12000, ["color_depth"] = 8, ["yuv"] = "4:2:0" },
-        ["net/venc"] = new()
+        _hostname = _model + "-ENCODER"; _encodeMode = "hb_net"; _source = "hdmi";
+        _sections = new()
         {
-            ["enable"] = true, ["mode"] = 1, ["control_rate"] = "CBR", ["target_bitrate"] = 8000, ["framerate_mode"] = 0,
-            ["target_bitrate_custom"] = 8000, ["max_bitrate"] = 12000, ["gop_length"] = 60, ["framerate_custom"] = 30
-        },
-        ["audio/input"] = new() { ["source"] = "hdmi", ["gain"] = 0, ["samplerate"] = 48000, ["channels"] = 2 }
-    };
-    private readonly JsonArray _audioEncoders = new(
-        new JsonObject { ["id"] = "pcm", ["name"] = "PCM", ["codec"] = "PCM", ["gain"] = 0, ["bitrate"] = 1536, ["samplerate"] = 48000, ["channels"] = 2 },
-        new JsonObject { ["id"] = "aac", ["name"] = "AAC", ["codec"] = "AAC", ["gain"] = 0, ["bitrate"] = 128, ["samplerate"] = 48000, ["channels"] = 2 });
-    private readonly JsonArray _streams = new(
-        new JsonObject { ["id"] = "net-1", ["name"] = "Program RTMP", ["type"] = "rtmp", ["url"] = "rtmp://live.example.com/app", ["enable"] = true },
-        new JsonObject { ["id"] = "net-2", ["name"] = "Backup SRT", ["type"] = "srt", ["url"] = "srt://backup.example.com:9000", ["enable"] = false });
+            ["ndi/hb/config"] = new() { ["channel_name"] = "HB-1", ["group"] = "public", ["connection"] = "tcp", ["bind_audio"] = "pcm" },
+            ["ndi/hx/config"] = new() { ["channel_name"] = "HX-1", ["group"] = "public", ["connection"] = "udp", ["bind_audio"] = "aac" },
+            ["ndi/hb/venc"] = new() { ["enable"] = true, ["video_codec"] = "SpeedHQ", ["target_bitrate"] = 120000, ["color_depth"] = 8, ["yuv"] = "4:2:2" },
+            ["ndi/hx/venc"] = new() { ["enable"] = true, ["mode_version"] = 1, ["hx_version"] = 2, ["target_bitrate"] = 12000, ["color_depth"] = 8, ["yuv"] = "4:2:0" },
+            ["net/venc"] = new()
+            {
+                ["enable"] = true, ["mode"] = 1, ["control_rate"] = "CBR", ["target_bitrate"] = 8000, ["framerate_mode"] = 0,
+                ["target_bitrate_custom"] = 8000, ["max_bitrate"] = 12000, ["gop_length"] = 60, ["framerate_custom"] = 30
+            },
+            ["audio/input"] = new() { ["source"] = "hdmi", ["gain"] = 0, ["samplerate"] = 48000, ["channels"] = 2 }
+        };
+        _audioEncoders = new(
+            new JsonObject { ["id"] = "pcm", ["name"] = "PCM", ["codec"] = "PCM", ["gain"] = 0, ["bitrate"] = 1536, ["samplerate"] = 48000, ["channels"] = 2 },
+            new JsonObject { ["id"] = "aac", ["name"] = "AAC", ["codec"] = "AAC", ["gain"] = 0, ["bitrate"] = 128, ["samplerate"] = 48000, ["channels"] = 2 });
+        _streams = new(
+            new JsonObject { ["id"] = "net-1", ["name"] = "Program RTMP", ["type"] = "rtmp", ["url"] = "rtmp://live.example.com/app", ["enable"] = true },
+            new JsonObject { ["id"] = "net-2", ["name"] = "Backup SRT", ["type"] = "srt", ["url"] = "srt://backup.example.com:9000", ["enable"] = false });
+    }
 
     public N50N60Device(StubOptions options) : base(options)
     {
         _model = options.Setting("model", "N60");
-        _hostname = options.Setting("hostname", _model + "-ENCODER");
         _serial = _model + "-0815-2231";
         _serialInInfo = options.Setting("serial", "info") != "none";
+        EncoderDefaults();
     }
 
     private static JsonObject Ok(JsonNode data) => new() { ["result"] = "ok", ["data"] = data };
@@ -159,7 +167,8 @@ public sealed partial class N50N60Device : StubDevice
     private JsonObject Venc(string business) => _sections[business == "net" ? "net/venc" : "ndi/" + business + "/venc"];
     /// <summary>An encoder runs when the encoding mode names it, it is enabled and the input has signal.</summary>
     private bool Running(string business) => _encodeMode.Split('_').Contains(business) && Venc(business)["enable"]?.ToString() == "true" && Signal;
-    private int Connections(string business) => !Running(business) ? 0 : business == "hb" ? 2 : 1;
+    private int Connections(string business) => !Running(business) ? 0 : business == "hb" ? 2 : business == "net" ? 3 : 1;
+    private string Codec(string business) => business == "hb" ? "SpeedHQ" : Venc(business)[business == "hx" ? "mode_version" : "mode"]?.ToString() == "2" ? "H.265" : "H.264";
     private double Kbps(string business) => Running(business) && double.TryParse(Venc(business)["target_bitrate"]?.ToString(), CultureInfo.InvariantCulture, out var v) ? v : 0;
 
     private JsonObject Capture() => new()
@@ -171,10 +180,10 @@ public sealed partial class N50N60Device : StubDevice
     /// <summary>One codec telemetry message, measured from the current state.</summary>
     private JsonObject Telemetry()
     {
-        JsonObject Video(string business, string codec) => new()
+        JsonObject Video(string business) => new()
         {
-            ["encode_type"] = codec, ["resolution"] = Signal ? "1920x1080" : "", ["bitrate_bps"] = Kbps(business) * 1000,
-            ["connection_num"] = business == "net" ? (Running("net") ? 3 : 0) : Connections(business),
+            ["encode_type"] = Codec(business), ["resolution"] = Signal ? "1920x1080" : "", ["bitrate_bps"] = Kbps(business) * 1000,
+            ["connection_num"] = Connections(business),
             ["color_format"] = Venc(business)["yuv"]?.DeepClone() ?? "4:2:0", ["color_depth"] = Venc(business)["color_depth"]?.DeepClone() ?? 8
         };
         JsonObject Audio(int index) => new()
@@ -187,8 +196,7 @@ public sealed partial class N50N60Device : StubDevice
         {
             ["video_encode"] = new JsonObject
             {
-                ["hb"] = Video("hb", "SpeedHQ"), ["hx"] = Video("hx", Venc("hx")["mode_version"]?.ToString() == "2" ? "H.265" : "H.264"),
-                ["net"] = Video("net", Venc("net")["mode"]?.ToString() == "2" ? "H.265" : "H.264")
+                ["hb"] = Video("hb"), ["hx"] = Video("hx"), ["net"] = Video("net")
             },
             ["audio_encode"] = new JsonObject { ["pcm"] = Audio(0), ["aac"] = Audio(1) },
             ["video_source"] = new JsonObject { ["source"] = _source, ["resolution"] = Signal ? "1920x1080" : "", ["color_format"] = "YUV422", ["color_depth"] = 10 },

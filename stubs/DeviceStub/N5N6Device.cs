@@ -13,7 +13,7 @@ namespace Torsaren.DeviceStub;
 /// (HDMI on the N6, SDI on the N5) with one enable for its video and embedded audio, audio fields
 /// and resolution, and the NDI HB and HX configurations. The newer preset list /api/presets is
 /// missing on the started model, so clients read the legacy /api/preset/list.
-/// Settings: --model N5|N6 (default N6), --hostname, --mode encode|decode, --mode-delay seconds
+/// Settings: --model N5|N6 (default N6), --mode encode|decode, --mode-delay seconds
 /// (default 4), --new-presets (a firmware that has /api/presets).
 /// </summary>
 public sealed class N5N6Device : StubDevice
@@ -41,12 +41,12 @@ public sealed class N5N6Device : StubDevice
         _model = options.Setting("model", "N6").ToUpperInvariant();
         if (_model != "N5" && _model != "N6") throw new ArgumentException("--model must be N5 or N6.");
         _label = _model == "N5" ? "SDI" : "HDMI";
-        _hostname = options.Setting("hostname", _model + "-ROOM1");
+        _hostname = _model + "-ROOM1";
         _mode = options.Setting("mode", "encode");
         _modeDelay = double.Parse(options.Setting("mode-delay", "4"), CultureInfo.InvariantCulture);
         _newPresets = options.Setting("new-presets", "false") == "true";
         foreach (var (name, quality) in new[] { ("hb", 100), ("hx", 70) })
-            _ndi[name] = new JsonObject { ["channel_name"] = _hostname + " (" + name.ToUpperInvariant() + ")", ["group"] = "public", ["quality"] = quality };
+            _ndi[name] = new JsonObject { ["channel_name"] = _hostname + " (" + name.ToUpperInvariant() + ")", ["group"] = "public", ["connection"] = name == "hb" ? "tcp" : "udp", ["quality"] = quality };
     }
 
     private static JsonObject Ok(JsonNode result) => new() { ["status"] = "success", ["result"] = result };
@@ -98,10 +98,12 @@ public sealed class N5N6Device : StubDevice
                 };
             case "/api/decoder/status":
                 var current = Presets.FirstOrDefault(p => p.Id == _presetId);
+                var row = _presetId > 0 ? Source(current.Source) : new JsonObject();
+                row["warning"] = encoding ? "Device is in encode mode." : "";
                 return new JsonObject
                 {
-                    ["preset_id"] = _presetId, ["warning"] = encoding ? "Device is in encode mode." : "",
-                    ["window"] = new JsonObject { ["status"] = !encoding && _presetId > 0 ? "playing" : "idle", ["source"] = _presetId > 0 ? Source(current.Source) : new JsonObject() }
+                    ["preset_id"] = _presetId,
+                    ["window"] = new JsonObject { ["status"] = !encoding && _presetId > 0 ? "playing" : "idle", ["source"] = row }
                 };
             case "/api/presets":
                 if (!_newPresets) return null;

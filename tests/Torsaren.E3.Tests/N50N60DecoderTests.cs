@@ -64,6 +64,8 @@ public class N50N60DecoderTests
         Assert.Equal(new[] { "STUDIO (CAM-1)", "127.0.0.1", "NDI HB", "1920x1080", "59.94", "62000", "48000", "2", "PCM", "4:2:2", "8", "BT.709", "16:9", "1", "" },
             keys.Select(k => b.GetFeedback("Decode" + k)));
         Assert.Equal("0", b.GetFeedback("OutputGain"));
+        await Ok(rig, () => b.Execute(32, "{\"stream_id\":\"slides\"}"));
+        Assert.Equal(("Source offline", "Source offline"), (decoder[12], b.GetFeedback("DecodeWarning")));
     }
 
     [Fact]

@@ -27,7 +27,8 @@ public class N50N60EncoderTests
     {
         await using var rig = await Rig.Start("N50N60");
         await rig.Connect("Auto");
-        var b = rig.Bridge;
+        var b = rig.Bridge; (int Signal, string Source, int Connections, string Status) encoder = default;
+        b.EncoderCallback = (signal, source, res, fps, codec, kbps, hb, hx, connections, status) => encoder = (signal, source, connections, status);
         string F(string name) => b.GetFeedback(name);
         await Rig.Until(() => F("netConnections") == "3" && F("uptimeSeconds") != "" && F("hxCodec") != "" && F("hbAudioCodec") != "");
         Assert.Equal(("1", "1920x1080", "hdmi"), (F("InputSignal"), F("inputResolution"), F("inputSource")));
@@ -39,6 +40,7 @@ public class N50N60EncoderTests
         Assert.Equal(("", "SpeedHQ"), (F("hbBitrateBps"), F("hbCodec")));
         Assert.Equal(1, (await rig.Run(() => b.SelectVideoInput("sdi"))).Success);
         Assert.Equal(("0", "", ""), (F("inputSignal"), F("inputResolution"), F("netConnections")));
+        await Rig.Until(() => encoder == (0, "SDI", 0, "idle"));
     }
 
     [Fact]

@@ -62,7 +62,8 @@ public class N5N6Tests
         await Ok(rig, () => b.SetN6VideoEnabled(1));
         await Ok(rig, () => b.SetNdiQuality(0, "90"));
         await Ok(rig, () => b.SetNdiQuality(1, "40"));
-        Assert.Equal(("90", "40"), (b.GetFeedback("HbTargetBitrate"), b.GetFeedback("HxTargetBitrate")));
+        await Ok(rig, () => b.SetNdiIdentity(1, "Room HX", "studio", "tcp"));
+        Assert.Equal(("90", "40", "Room HX"), (b.GetFeedback("HbTargetBitrate"), b.GetFeedback("HxTargetBitrate"), b.GetFeedback("HxChannel")));
     }
 
     [Fact]

@@ -111,7 +111,7 @@ namespace Torsaren.E3.Crestron.Core
                     dec.Online = src.Get("online").AsBoolean(false); dec.SourceType = src.Get("protocol").AsString(""); dec.Resolution = src.Get("resolution").AsString("");
                     dec.FrameRate = src.Get("frame_rate").AsString(""); dec.Codec = src.Get("video_codec").AsString(""); dec.Bitrate = src.Get("video_bitrate").NumberValue;
                     dec.AudioSampling = src.Get("audio_sampling").NumberValue; dec.AudioChannels = src.Get("audio_channels").NumberValue;
-                    dec.Status = d.Get("status").AsString(""); dec.Warning = d.Get("warning").AsString("");
+                    dec.Status = d.Get("status").AsString(""); dec.Warning = src.Get("warning").AsString("");
                     // The decoder names the preset it last recalled, so a recall is confirmed by this read.
                     if (d.Get("preset_id").Kind != JsonKind.Null) foreach (var p in s.Presets) p.Current = p.Id == d.Get("preset_id").AsInt(-1);
                     break;

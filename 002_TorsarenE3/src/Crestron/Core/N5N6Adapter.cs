@@ -115,7 +115,7 @@ namespace Torsaren.E3.Crestron.Core
                     x.Online = src.Get("online").AsBoolean(false); x.SourceType = src.Get("protocol").AsString(""); x.Resolution = src.Get("resolution").AsString("");
                     x.FrameRate = src.Get("frame_rate").AsString(""); x.Codec = src.Get("codec").AsString(""); x.Bitrate = src.Get("bitrate").NumberValue;
                     x.AudioSampling = src.Get("audio_sampling").NumberValue; x.AudioChannels = src.Get("audio_channels").NumberValue;
-                    x.Status = w.Get("status").AsString(""); x.Warning = d.Get("warning").AsString("");
+                    x.Status = w.Get("status").AsString(""); x.Warning = src.Get("warning").AsString("");
                     // The decoder names the recalled preset; a recall is confirmed by this flag.
                     if (d.Get("preset_id").Kind != JsonKind.Null) foreach (var p in s.Presets) p.Current = p.Id == d.Get("preset_id").AsInt(-1);
                     break;
