@@ -14,7 +14,6 @@ namespace Crestron.SimplSharp.Net.Http
     {
         public UrlParser(string url) { Uri = new Uri(url); }
         internal Uri Uri { get; }
-        public override string ToString() { return Uri.AbsoluteUri; }
     }
 
     public sealed class HttpClientRequest : ClientRequest

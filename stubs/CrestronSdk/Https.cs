@@ -17,11 +17,10 @@ namespace Crestron.SimplSharp.Net.Https
         internal override string Method => RequestType.ToString();
     }
 
-    public sealed class HttpsClientResponse : IDisposable
+    public sealed class HttpsClientResponse
     {
         public int Code { get; internal set; }
         public string ContentString { get; internal set; }
-        public void Dispose() { }
     }
 
     public sealed class HttpsClient : DispatchClient

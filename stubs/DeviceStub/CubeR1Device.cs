@@ -9,8 +9,7 @@ namespace Torsaren.DeviceStub;
 /// request, a layout of 1-9 channels that each take one discovered source, recording of the whole
 /// device or of one channel, a saving phase after the device stops, storage, identity, system load
 /// and record settings. Other paths, the detection probes included, answer 404. Settings: --layout
-/// (channels at start, 9), --sources (discovered sources, 12), --saving (seconds, 3), --mode (1),
-/// --hostname.
+/// (channels at start, 9), --sources (discovered sources, 12), --saving (seconds, 3), --mode (1).
 /// </summary>
 public sealed class CubeR1Device : StubDevice
 {
@@ -20,7 +19,6 @@ public sealed class CubeR1Device : StubDevice
     private readonly List<Window> _windows = new();
     private readonly JsonArray _sources = new();
     private readonly JsonObject _settings = new() { ["format"] = "mov", ["codec"] = "ProRes 422", ["file_prefix"] = "R1", ["segment_minutes"] = 30 };
-    private readonly string _hostname;
     private readonly int _mode;
     private readonly double _savingSeconds;
     private bool _recording;
@@ -29,7 +27,6 @@ public sealed class CubeR1Device : StubDevice
 
     public CubeR1Device(StubOptions options) : base(options)
     {
-        _hostname = options.Setting("hostname", "CUBE-R1");
         _mode = int.Parse(options.Setting("mode", "1"));
         _savingSeconds = double.Parse(options.Setting("saving", "3"));
         Resize(int.Parse(options.Setting("layout", "9")));
@@ -80,7 +77,7 @@ public sealed class CubeR1Device : StubDevice
         switch (name)
         {
             case "info": return (0, null, new JsonObject { ["model"] = "CubeR1", ["firmware"] = "1.4.2", ["hardware"] = "A", ["serial"] = "R1-0007-3141", ["uptime"] = Environment.TickCount64 / 1000 });
-            case "hostname": return (0, null, new JsonObject { ["hostname"] = _hostname });
+            case "hostname": return (0, null, new JsonObject { ["hostname"] = "CUBE-R1" });
             case "system": return (0, null, new JsonObject { ["cpu"] = busy ? 38 : 12, ["memory"] = 44, ["disk"] = Math.Round(100 - free / 4760, 1), ["temperature"] = busy ? 56 : 49 });
             case "mode": return (0, null, new JsonObject { ["mode"] = _mode });
             case "settings": return (0, null, _settings.DeepClone());

@@ -29,7 +29,7 @@ public sealed class D350Device : StubDevice
         foreach (var s in _sources.Take(3)) AddPreview(s);
         foreach (var id in new[] { "1", "2" })
         {
-            _outputs.Add(new JsonObject { ["id"] = id, ["type"] = "HDMI", ["connected"] = true, ["resolution"] = "1920x1080p60" });
+            _outputs.Add(new JsonObject { ["id"] = id, ["type"] = "HDMI", ["connected"] = true, ["resolution"] = "1920x1080p60", ["actual_resolution"] = "1920x1080p60" });
             _canvases[id] = new JsonObject { ["output_id"] = id, ["layout_id"] = 0, ["selected"] = 1, ["position"] = new JsonArray() };
             SetLayout(_canvases[id], 3);
         }
@@ -84,7 +84,7 @@ public sealed class D350Device : StubDevice
     {
         switch (path)
         {
-            case "/api/mv/system/info": return new JsonObject { ["model"] = "D350", ["hostname"] = Options.Setting("hostname", "D350-WALL"), ["firmware"] = "2.4.0", ["hardware"] = "A", ["serial"] = "D350-0007-1123", ["uptime"] = Environment.TickCount64 / 1000 };
+            case "/api/mv/system/info": return new JsonObject { ["model"] = "D350", ["hostname"] = "D350-WALL", ["firmware"] = "2.4.0", ["hardware"] = "A", ["serial"] = "D350-0007-1123", ["uptime"] = Environment.TickCount64 / 1000 };
             case "/api/mv/sources": return _sources.DeepClone();
             case "/api/mv/preview": return new JsonObject { ["position"] = _preview.DeepClone() };
             case "/api/mv/layouts": return _layouts.DeepClone();

@@ -6,7 +6,7 @@ namespace Torsaren.DeviceStub;
 /// <summary>
 /// The E3 encoder's HTTP API: login with the started credentials, a token on every other request,
 /// four channels with input, audio, main/sub video, streams and recording, disks, record settings,
-/// hostname and reboot. Settings: --hostname, --storage none (no mounted disk), --hdmi-width.
+/// hostname and reboot. Settings: --hostname, --storage none (no mounted disk).
 /// </summary>
 public sealed class E3Device : StubDevice
 {
@@ -31,7 +31,7 @@ public sealed class E3Device : StubDevice
         _recordInfo = new JsonObject { ["format"] = "mp4", ["disk_policy"] = "loop", ["file_prefix"] = "E3", ["limit_type"] = "none", ["limit_time"] = 1800, ["limit_size"] = 1024, ["disk_type"] = "usb" };
         foreach (var ch in Channels)
         {
-            int width = ch == "hdmi" ? int.Parse(options.Setting("hdmi-width", "1920")) : 1920, height = width > 1920 ? 2160 : 1080;
+            int width = 1920, height = 1080;
             _input[ch] = new JsonObject { ["signal"] = ch == "uvc" ? "none" : "locked", ["width"] = width, ["height"] = height, ["format"] = $"{width}x{height}p30", ["sampling"] = 48000 };
             _video[ch] = new JsonObject { ["main"] = Bank(4096, width, height), ["sub"] = Bank(1024, 640, 360) };
             _streams[ch] = new JsonArray(

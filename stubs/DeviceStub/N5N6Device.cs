@@ -102,8 +102,7 @@ public sealed class N5N6Device : StubDevice
                 row["warning"] = encoding ? "Device is in encode mode." : "";
                 return new JsonObject
                 {
-                    ["preset_id"] = _presetId,
-                    ["window"] = new JsonObject { ["status"] = !encoding && _presetId > 0 ? "playing" : "idle", ["source"] = row }
+                    ["preset_id"] = _presetId, ["status"] = !encoding && _presetId > 0 ? "playing" : "idle", ["window"] = new JsonObject { ["source"] = row }
                 };
             case "/api/presets":
                 if (!_newPresets) return null;
@@ -116,7 +115,7 @@ public sealed class N5N6Device : StubDevice
                 _presetId = id;
                 return new JsonObject();
             case "/api/outputs":
-                var entry = new JsonObject { ["output_id"] = 1, ["label"] = _label, ["type"] = _label.ToLowerInvariant(), ["support"] = true, ["visible"] = true, ["connected"] = true, ["resolution"] = _resolution, ["actual_resolution"] = Actual() };
+                var entry = new JsonObject { ["output_id"] = 1, ["id"] = _label, ["label"] = _label, ["type"] = _label.ToLowerInvariant(), ["support"] = true, ["visible"] = true, ["connected"] = true, ["resolution"] = _resolution, ["actual_resolution"] = Actual() };
                 foreach (var key in new[] { "enable", "channels", "volume", "mute" }) entry[key] = _audio[key].DeepClone();
                 entry["samplerate"] = Number(_audio["samplerate"]) / 1000;
                 return new JsonArray(entry);
@@ -151,8 +150,8 @@ public sealed class N5N6Device : StubDevice
 
     private static JsonObject Source(string name) => new()
     {
-        ["id"] = name, ["name"] = name + " (Program)", ["url"] = "ndi://" + name + "/Program", ["protocol"] = "NDI", ["online"] = true, ["resolution"] = "1920x1080",
-        ["frame_rate"] = "60", ["codec"] = "NDI HX3", ["bitrate"] = 12000, ["audio_sampling"] = 48000, ["audio_channels"] = 2
+        ["id"] = name, ["stream_name"] = name + " (Program)", ["url"] = "ndi://" + name + "/Program", ["protocol"] = "NDI", ["online"] = true, ["resolution"] = "1920x1080",
+        ["frame_rate"] = "60", ["video_codec"] = "NDI HX3", ["video_bitrate"] = 12000, ["audio_sampling"] = 48000, ["audio_channels"] = 2
     };
 
     /// <summary>Validates every field first and writes only when all are valid; returns the error or null.</summary>

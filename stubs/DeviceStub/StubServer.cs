@@ -44,7 +44,6 @@ public sealed class StubOptions
 public sealed class StubServer : IAsyncDisposable
 {
     private WebApplication _app;
-    public StubDevice Device { get; private set; }
     public int Port { get; private set; }
     public string Endpoint => "127.0.0.1:" + Port;
 
@@ -64,7 +63,7 @@ public sealed class StubServer : IAsyncDisposable
             await device.Handle(context);
         });
         await app.StartAsync();
-        return new StubServer { _app = app, Device = device, Port = new Uri(app.Urls.First()).Port };
+        return new StubServer { _app = app, Port = new Uri(app.Urls.First()).Port };
     }
 
     /// <summary>A certificate made at start, for 127.0.0.1 and localhost, signed by itself.</summary>

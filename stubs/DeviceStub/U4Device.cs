@@ -82,7 +82,7 @@ public sealed class U4Device : StubDevice
         {
             case "/api/v1/system/info":
                 return Ok(new JsonObject { ["model"] = "U4", ["manufacturer"] = "Torsaren", ["firmware"] = "2.1.0", ["hardware"] = "A", ["serial"] = "U4-0031-5520", ["ndi_version"] = "6.1" });
-            case "/api/v1/system/hostname": return Ok(new JsonObject { ["hostname"] = Options.Setting("hostname", "U4-DOCK") });
+            case "/api/v1/system/hostname": return Ok(new JsonObject { ["hostname"] = "U4-DOCK" });
             case "/api/v1/system/runtime":
                 return Ok(new JsonObject { ["uptime"] = (long)(DateTime.UtcNow - _started).TotalSeconds, ["cpu_temperature"] = 46.5, ["cpu_usage"] = 9, ["memory_usage"] = 31 });
             case "/api/v1/decoder/status": return Ok(Decoder());
@@ -155,12 +155,12 @@ public sealed class U4Device : StubDevice
         var preset = _presets.FirstOrDefault(p => (int)p["id"] == _preset);
         string stream = preset?["stream_id"].ToString();
         bool online = stream != null && _sources[stream];
-        var window = new JsonObject
+        var window = new JsonObject { ["gain"] = _gain };
+        if (stream != null) window["source"] = new JsonObject
         {
-            ["resolution"] = online ? "1920x1080" : "", ["frame_rate"] = online ? "59.94" : "", ["codec"] = online ? "SpeedHQ" : "",
-            ["bitrate"] = online ? 125000 : 0, ["audio_sampling"] = 48000, ["audio_channels"] = 2, ["gain"] = _gain
+            ["id"] = stream, ["stream_name"] = preset["name"].ToString(), ["protocol"] = "NDI", ["online"] = online, ["resolution"] = online ? "1920x1080" : "",
+            ["frame_rate"] = online ? "59.94" : "", ["video_codec"] = online ? "SpeedHQ" : "", ["video_bitrate"] = online ? 125000 : 0, ["audio_sampling"] = 48000, ["audio_channels"] = 2
         };
-        if (stream != null) window["source"] = new JsonObject { ["id"] = stream, ["name"] = preset["name"].ToString(), ["type"] = "NDI", ["online"] = online };
         return new JsonObject { ["preset_id"] = _preset, ["status"] = stream == null ? "idle" : online ? "playing" : "no signal", ["window"] = window };
     }
 }

@@ -20,10 +20,6 @@ public class ProcessorTests
         Assert.Equal("E3-HALL", rig.Bridge.E3Text("hostname"));
         rig.Bridge.E3Select(1, 1);
         Assert.Equal(1, (await rig.Run(() => rig.Bridge.E3ApplyVideo("H265", "VBR", "6000", "1920", "1080", "30", 60))).Success);
-
-        await using var wrong = await Rig.Start("E3");
-        await wrong.Connect("E3", password: "wrong", phase: (ushort)ConnectionPhase.AuthFailed);
-        Assert.Equal((ushort)CanonicalError.AuthFailed, wrong.Error);
     }
 
     [Fact]

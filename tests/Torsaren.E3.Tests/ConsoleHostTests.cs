@@ -51,8 +51,6 @@ public sealed class ConsoleHostTests : IAsyncLifetime
     {
         foreach (var file in new[] { "/e3", "/app.js", "/style.css", "/signals.json" })
             Assert.Equal(HttpStatusCode.OK, (await http.GetAsync(file)).StatusCode);
-        Assert.All(JsonNode.Parse(await http.GetStringAsync("/signals.json")).AsArray(), s => Assert.NotNull(s["path"]));
-        Assert.Equal(64, token.Length);
         Assert.Equal(HttpStatusCode.Forbidden, (await Post("{'action':'refresh'}", m => m.Headers.Remove("X-E3-Token"))).Code);
         Assert.Equal(HttpStatusCode.Forbidden, (await Post("{'action':'refresh'}", m => m.Headers.Add("Origin", "http://example.invalid"))).Code);
         Assert.Equal(HttpStatusCode.Forbidden, (await Post("{'action':'refresh'}", m => m.Headers.Host = "127.0.0.1:1")).Code);

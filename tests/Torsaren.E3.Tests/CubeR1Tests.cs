@@ -21,13 +21,6 @@ public class CubeR1Tests
         return rig;
     }
 
-    private static async Task Expect(Rig rig, Action call, ushort error)
-    {
-        var r = await rig.Run(call);
-        Assert.True(r.Error == error, r.Message);
-        Assert.Equal(error == 0 ? 1 : 0, r.Success);
-    }
-
     [Fact]
     public async Task PublishesChannelsSourcesAndStorage()
     {
@@ -45,16 +38,16 @@ public class CubeR1Tests
     public async Task ConfiguresLayoutSourceAndName()
     {
         await using var rig = await Start();
-        await Expect(rig, () => rig.Bridge.CubeSetLayout(4), 0);
+        await rig.Ok(() => rig.Bridge.CubeSetLayout(4));
         Assert.StartsWith("0|", _ch[5]);
-        await Expect(rig, () => rig.Bridge.CubeSelectSource(1, 2), 0);
+        await rig.Ok(() => rig.Bridge.CubeSelectSource(1, 2));
         Assert.Equal("1|0|Channel 1|src-2|127.0.0.1:5962", _ch[1]);
-        await Expect(rig, () => rig.Bridge.CubeSelectSource(1, 11), 1101);
+        await rig.Refused(() => rig.Bridge.CubeSelectSource(1, 11), 1101);
         // The panel showed CAM 2 in slot 2; after a page change slot 2 holds another source.
         rig.Bridge.CubeSetPage(2);
-        await Expect(rig, () => rig.Bridge.CubeSelectSourceChecked(1, 2, "CAM-2", "127.0.0.1:5962", "studio"), 1101);
-        await Expect(rig, () => rig.Bridge.CubeRenameChannel(1, "Stage left"), 0);
-        await Expect(rig, () => rig.Bridge.CubeClearChannel(1), 0);
+        await rig.Refused(() => rig.Bridge.CubeSelectSourceChecked(1, 2, "CAM-2", "127.0.0.1:5962", "studio"), 1101);
+        await rig.Ok(() => rig.Bridge.CubeRenameChannel(1, "Stage left"));
+        await rig.Ok(() => rig.Bridge.CubeClearChannel(1));
         Assert.Equal("1|0|Stage left||", _ch[1]);
     }
 
@@ -62,19 +55,19 @@ public class CubeR1Tests
     public async Task RecordsAndRefusesWhileRecordingOrSaving()
     {
         await using var rig = await Start("--saving", "60");
-        await Expect(rig, () => rig.Bridge.CubeRecordAll(1), 1101);
-        await Expect(rig, () => rig.Bridge.CubeSelectSource(3, 1), 0);
-        await Expect(rig, () => rig.Bridge.CubeRecordChannel(3, 1), 0);
+        await rig.Refused(() => rig.Bridge.CubeRecordAll(1), 1101);
+        await rig.Ok(() => rig.Bridge.CubeSelectSource(3, 1));
+        await rig.Ok(() => rig.Bridge.CubeRecordChannel(3, 1));
         Assert.StartsWith("1|1|Channel 3|src-1", _ch[3]);
-        await Expect(rig, () => rig.Bridge.CubeSetLayout(4), 1104);
-        await Expect(rig, () => rig.Bridge.CubeRecordChannel(3, 0), 0);
-        await Expect(rig, () => rig.Bridge.CubeRecordAll(1), 0);
+        await rig.Refused(() => rig.Bridge.CubeSetLayout(4), 1104);
+        await rig.Ok(() => rig.Bridge.CubeRecordChannel(3, 0));
+        await rig.Ok(() => rig.Bridge.CubeRecordAll(1));
         Assert.StartsWith("1|1|0|", _record);
-        await Expect(rig, () => rig.Bridge.CubeRenameChannel(3, "Late"), 1104);
-        await Expect(rig, () => rig.Bridge.CubeRecordAll(0), 0);
+        await rig.Refused(() => rig.Bridge.CubeRenameChannel(3, "Late"), 1104);
+        await rig.Ok(() => rig.Bridge.CubeRecordAll(0));
         Assert.StartsWith("1|0|1|", _record);
-        await Expect(rig, () => rig.Bridge.CubeRecordChannel(3, 1), 1104);
-        await Expect(rig, () => rig.Bridge.CubeRecordAll(0), 0);
+        await rig.Refused(() => rig.Bridge.CubeRecordChannel(3, 1), 1104);
+        await rig.Ok(() => rig.Bridge.CubeRecordAll(0));
     }
 
     [Fact]

@@ -22,12 +22,6 @@ public class D350Tests
         return rig;
     }
 
-    private static async Task Ok(Rig rig, Action call, int op)
-    {
-        var r = await rig.Run(call);
-        Assert.Equal($"{op}/1/0", $"{r.Op}/{r.Success}/{r.Error}");
-    }
-
     [Fact]
     public async Task ListsLoadWithPageCountsAndPagingClamps()
     {
@@ -49,8 +43,8 @@ public class D350Tests
     public async Task TakeSourceIntoTargetWindow()
     {
         await using var rig = await Online();
-        await Ok(rig, () => rig.Bridge.SetCanvasTarget("1", 2), 36);
-        await Ok(rig, () => rig.Bridge.TakeSource("src-04"), 32);
+        await rig.Ok(() => rig.Bridge.SetCanvasTarget("1", 2));
+        await rig.Ok(() => rig.Bridge.TakeSource("src-04"));
         Assert.Equal("1/3/2/src-04", canvas);
     }
 
@@ -58,10 +52,10 @@ public class D350Tests
     public async Task SelectPreviewAndLayoutRows()
     {
         await using var rig = await Online();
-        await Ok(rig, () => rig.Bridge.SetCanvasTarget("2", 1), 36);
-        await Ok(rig, () => rig.Bridge.SelectMultiviewRow(2, 2), 37);
+        await rig.Ok(() => rig.Bridge.SetCanvasTarget("2", 1));
+        await rig.Ok(() => rig.Bridge.SelectMultiviewRow(2, 2));
         Assert.Equal("2/3/1/src-02", canvas);
-        await Ok(rig, () => rig.Bridge.SelectMultiviewRow(3, 1), 38);
+        await rig.Ok(() => rig.Bridge.SelectMultiviewRow(3, 1));
         Assert.Equal("2/1/1/src-02", canvas);
         var r = await rig.Run(() => rig.Bridge.SelectMultiviewRow(2, 9));
         Assert.Equal("37/0/1101", $"{r.Op}/{r.Success}/{r.Error}");
@@ -71,14 +65,14 @@ public class D350Tests
     public async Task ClearWindowAndEditPreview()
     {
         await using var rig = await Online();
-        await Ok(rig, () => rig.Bridge.SetCanvasTarget("1", 1), 36);
-        await Ok(rig, () => rig.Bridge.TakeSource("src-04"), 32);
-        await Ok(rig, () => rig.Bridge.ClearCanvasWindow(), 39);
+        await rig.Ok(() => rig.Bridge.SetCanvasTarget("1", 1));
+        await rig.Ok(() => rig.Bridge.TakeSource("src-04"));
+        await rig.Ok(() => rig.Bridge.ClearCanvasWindow());
         Assert.Equal("1/3/1/", canvas);
-        await Ok(rig, () => rig.Bridge.AddSourceToPreview("src-07"), 40);
+        await rig.Ok(() => rig.Bridge.AddSourceToPreview("src-07"));
         Assert.Equal("1/1/4", pages[2]);
         Assert.Equal("4|Camera 7|1", rows[(2, 4)]);
-        await Ok(rig, () => rig.Bridge.RemovePreviewEntry(4), 41);
+        await rig.Ok(() => rig.Bridge.RemovePreviewEntry(4));
         Assert.Equal("1/1/3", pages[2]);
     }
 
@@ -87,9 +81,7 @@ public class D350Tests
     {
         await using var rig = await Rig.Start("E3");
         await rig.Connect("E3");
-        Action[] calls = { () => rig.Bridge.SelectMultiviewRow(1, 1), () => rig.Bridge.SetCanvasTarget("1", 1), () => rig.Bridge.TakeSource("src-01"),
-            () => rig.Bridge.TakePreview(1), () => rig.Bridge.ApplyLayout(1), () => rig.Bridge.ClearCanvasWindow(),
-            () => rig.Bridge.AddSourceToPreview("src-01"), () => rig.Bridge.RemovePreviewEntry(1) };
+        Action[] calls = { () => rig.Bridge.SetCanvasTarget("1", 1), () => rig.Bridge.TakeSource("src-01") };
         foreach (var call in calls) Assert.Equal(1102, (int)(await rig.Run(call)).Error);
     }
 

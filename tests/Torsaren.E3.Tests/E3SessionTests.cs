@@ -80,42 +80,40 @@ public class E3SessionTests
         await rig.Connect("E3");
         var b = rig.Bridge;
         await Rig.Until(() => b.E3StreamCount() == 2);
-        async Task Ok(Action call) { var r = await rig.Run(call); Assert.True(r.Success == 1, r.Message); }
-        async Task Refused(Action call) { var r = await rig.Run(call); Assert.Equal((0, Invalid), (r.Success, r.Error)); }
 
-        await Ok(() => b.E3ApplyVideo("H265", "VBR", "8000", "1280", "720", "25", 50));
+        await rig.Ok(() => b.E3ApplyVideo("H265", "VBR", "8000", "1280", "720", "25", 50));
         await Rig.Until(() => b.E3Text("channel.video.bank.codec") == "H265");
         Assert.Equal(8000, b.E3Word("channel.video.bank.maxBitrate"));
-        await Refused(() => b.E3ApplyVideo("H264", "CBR", "8k", "1280", "720", "25", 50));
+        await rig.Refused(() => b.E3ApplyVideo("H264", "CBR", "8k", "1280", "720", "25", 50), Invalid);
         b.E3Select(2, 1);
-        await Refused(() => b.E3ApplyVideo("H264", "CBR", "8000", "3840", "2160", "30", 50));
+        await rig.Refused(() => b.E3ApplyVideo("H264", "CBR", "8000", "3840", "2160", "30", 50), Invalid);
         b.E3Select(1, 1);
 
-        await Ok(() => b.E3Stream(1, 1));
+        await rig.Ok(() => b.E3Stream(1, 1));
         await Rig.Until(() => b.E3StreamEnabled(1) == 1);
-        await Ok(() => b.E3Stream(1, 0));
-        await Refused(() => b.E3Stream(4, 1));
+        await rig.Ok(() => b.E3Stream(1, 0));
+        await rig.Refused(() => b.E3Stream(4, 1), Invalid);
 
-        await Ok(() => b.E3Record(1));
+        await rig.Ok(() => b.E3Record(1));
         await Rig.Until(() => b.E3AnyRecording() == 1);
-        await Ok(() => b.E3Record(0));
+        await rig.Ok(() => b.E3Record(0));
 
-        await Ok(() => b.E3ApplyRecordSettings("mov", "CAM", "time-loop", 30));
+        await rig.Ok(() => b.E3ApplyRecordSettings("mov", "CAM", "time-loop", 30));
         await Rig.Until(() => b.E3Word("recordSettings.limit_time") == 1800);
-        await Refused(() => b.E3ApplyRecordSettings("avi", "CAM", "none", 0));
+        await rig.Refused(() => b.E3ApplyRecordSettings("avi", "CAM", "none", 0), Invalid);
 
-        await Ok(() => b.E3Rename("Studio-B"));
+        await rig.Ok(() => b.E3Rename("Studio-B"));
         await Rig.Until(() => b.E3Text("hostname") == "Studio-B");
-        await Refused(() => b.E3Rename(new string('x', 64)));
+        await rig.Refused(() => b.E3Rename(new string('x', 64)), Invalid);
 
         b.E3RequestMode("dual");
-        await Ok(b.E3Confirm);
+        await rig.Ok(b.E3Confirm);
         await Rig.Until(() => b.E3Text("mode") == "dual");
         b.E3RequestMode("hdmi");
-        await Ok(b.E3Confirm);
+        await rig.Ok(b.E3Confirm);
         b.E3RequestMode("sdi");
         b.E3Cancel();
-        await Refused(b.E3Confirm);
+        await rig.Refused(b.E3Confirm, Invalid);
 
         b.E3RequestReboot();
         var reboot = await rig.Run(b.E3Confirm);
@@ -175,11 +173,10 @@ public class E3SessionTests
         Assert.Equal(Invalid, (await rig.Run(() => b.Execute(1, "[1]"))).Error);
         Assert.Equal(Invalid, (await rig.Run(() => b.Execute(1, "{"))).Error);
 
-        int states = 0;
-        b.E3StateCallback = _ => states++;
+        // At 2 s the poll reads the uptime twice within 7 s; the 5 s default would read it once.
+        var uptimes = new HashSet<string>();
         b.SetPollingInterval(2);
-        b.Refresh();
-        await Rig.Until(() => states > 5);
+        await Rig.Until(() => { uptimes.Add(b.E3Text("info.persisTime.uptime")); return uptimes.Count > 2; }, 7000);
 
         var pending = await rig.Run(() => { b.E3Rename("Lost"); b.Disconnect(); });
         Assert.Equal((ushort)CanonicalError.Offline, pending.Error);

@@ -12,22 +12,10 @@ public class N50N60DecoderTests
         return rig;
     }
 
-    private static async Task Ok(Rig rig, Action call)
-    {
-        var r = await rig.Run(call);
-        Assert.True(r.Success == 1, r.Op + ": " + r.Message);
-    }
-
-    private static async Task Refused(Rig rig, Action call, ushort error)
-    {
-        var r = await rig.Run(call);
-        Assert.Equal((0, error), (r.Success, r.Error));
-    }
-
     /// <summary>Switches to decode and waits for the decode-mode reads.</summary>
     private static async Task Decode(Rig rig)
     {
-        await Ok(rig, () => rig.Bridge.SetMode("decode"));
+        await rig.Ok(() => rig.Bridge.SetMode("decode"));
         await Rig.Until(() => rig.Bridge.GetListCount("resolutionChoices") == 5 && rig.Bridge.GetMetric("outputAudio", "hdcp") != "" && rig.Bridge.GetListCount("outputs") == 2);
     }
 
@@ -42,12 +30,12 @@ public class N50N60DecoderTests
         await rig.Connect("N50N60");
         await Rig.Until(() => mode == 1 && b.GetMetric("encodingMode", "encode_mode") != "");
         Assert.Equal("null", b.GetSection("decoder"));
-        await Refused(rig, () => b.SetMode("sideways"), 1101);
+        await rig.Refused(() => b.SetMode("sideways"), 1302);
         await Decode(rig);
         Assert.Equal((ushort)2, mode);
         lock (phases) Assert.Contains((ushort)4, phases);
         Assert.Equal("playing", b.GetMetric("decoder", "status"));
-        await Ok(rig, () => b.SetMode("encode"));
+        await rig.Ok(() => b.SetMode("encode"));
         Assert.Equal((1, 3), (mode, rig.Connection));
     }
 
@@ -64,7 +52,7 @@ public class N50N60DecoderTests
         Assert.Equal(new[] { "STUDIO (CAM-1)", "127.0.0.1", "NDI HB", "1920x1080", "59.94", "62000", "48000", "2", "PCM", "4:2:2", "8", "BT.709", "16:9", "1", "" },
             keys.Select(k => b.GetFeedback("Decode" + k)));
         Assert.Equal("0", b.GetFeedback("OutputGain"));
-        await Ok(rig, () => b.Execute(32, "{\"stream_id\":\"slides\"}"));
+        await rig.Ok(() => b.Execute(32, "{\"stream_id\":\"slides\"}"));
         Assert.Equal(("Source offline", "Source offline"), (decoder[12], b.GetFeedback("DecodeWarning")));
     }
 
@@ -73,17 +61,17 @@ public class N50N60DecoderTests
     {
         await using var rig = await Online();
         var b = rig.Bridge;
-        await Refused(rig, () => b.SetLineMapping(2, 1), 1101);
+        await rig.Refused(() => b.SetLineMapping(2, 1), 1101);
         await Decode(rig);
         foreach (Action write in new Action[] { () => b.SetN60OutputField("hdcp", "1"), () => b.SetHdmiMapping(2, 1, 3, 4, 5, 6, 7, 8), () => b.SetLineMapping(4, 3),
             () => b.SetResolution("HDMI", "1080p50"), () => b.SetSelectedResolution("SDI", 2), () => b.SetOutputGain(46) })
-            await Ok(rig, write);
+            await rig.Ok(write);
         Assert.Equal(("1", "2", "4"), (b.GetMetric("outputAudio", "hdcp"), b.GetMetric("outputAudio", "hdmi_channels_mapping.0.source_channel"), b.GetMetric("outputAudio", "line_out_channels_mapping.0.source_channel")));
         Assert.Equal(("1080p50", "2160p30", "6"), (b.GetListField("outputs", 1, "resolution"), b.GetListField("outputs", 2, "resolution"), b.GetFeedback("OutputGain")));
-        await Refused(rig, () => b.SetSelectedResolution("HDMI", 6), 1101);
-        await Refused(rig, () => b.SetResolution("HDMI", "480i"), 1302);
-        await Refused(rig, () => b.SetExactOutputGain("12.5"), 1101);
-        await Ok(rig, () => b.SetExactOutputGain("-3"));
+        await rig.Refused(() => b.SetSelectedResolution("HDMI", 6), 1101);
+        await rig.Refused(() => b.SetResolution("HDMI", "480i"), 1302);
+        await rig.Refused(() => b.SetExactOutputGain("12.5"), 1101);
+        await rig.Ok(() => b.SetExactOutputGain("-3"));
         Assert.Equal("-3", b.GetFeedback("OutputGain"));
     }
 
@@ -94,19 +82,19 @@ public class N50N60DecoderTests
         var b = rig.Bridge; (int Page, int Pages, int Count, int Active) page = default; var pending = new List<(ushort, ushort)>();
         b.PresetPageCallback = (p, pages, count, active, valid, name) => page = (p, pages, count, active);
         b.PresetPendingCallback = (id, on) => { lock (pending) pending.Add((id, on)); };
-        await Ok(rig, () => b.Execute(18, "{}"));
+        await rig.Ok(() => b.Execute(18, "{}"));
         Assert.Equal((1, 10, 4, 1), page);
         b.SetPresetPage(2);
-        await Ok(rig, () => b.RecallQuickPreset(2));
+        await rig.Ok(() => b.RecallQuickPreset(2));
         Assert.Equal((2, 12), (page.Page, page.Active));
         lock (pending) Assert.Equal(((ushort)0, (ushort)0), pending[^1]);
         Assert.Contains(((ushort)12, (ushort)1), pending);
-        await Refused(rig, () => b.RecallQuickPreset(5), 1101);
-        await Ok(rig, b.NextPreset);
+        await rig.Refused(() => b.RecallQuickPreset(5), 1101);
+        await rig.Ok(b.NextPreset);
         Assert.Equal(1, page.Active);
-        await Ok(rig, b.PreviousPreset);
+        await rig.Ok(b.PreviousPreset);
         Assert.Equal(12, page.Active);
-        await Ok(rig, () => b.RecallPresetPin(3));
+        await rig.Ok(() => b.RecallPresetPin(3));
         Assert.Equal((3, "slides"), (page.Active, b.GetMetric("decoder", "window.source.id")));
     }
 
@@ -118,12 +106,12 @@ public class N50N60DecoderTests
         b.TallyCallback = (p, v) => tally = (p, v);
         b.RecordCallback = (on, ready, free, status) => record = (on, ready, free, status);
         b.SystemCallback = (cpu, mem, disk, temp, maintenance) => system = (cpu, mem, disk, temp, maintenance);
-        async Task Run(ushort op, string args = "{}") => await Ok(rig, () => b.Execute(op, args));
+        async Task Run(ushort op, string args = "{}") => await rig.Ok(() => b.Execute(op, args));
         async Task Restarted() { await Rig.Until(() => rig.Connection != 3); await Rig.Until(() => rig.Connection == 3); }
         await Run(20, "{\"id\":20,\"name\":\"Lectern\"}");
         Assert.Equal(("5", "Lectern"), (b.PresetCount() + "", b.PresetNameAt(5)));
         await Run(31, "{\"id\":20}");
-        await Refused(rig, () => b.Execute(31, "{\"id\":20}"), 1302);
+        await rig.Refused(() => b.Execute(31, "{\"id\":20}"), 1302);
         await Run(32, "{\"stream_id\":\"cam-2\"}");
         await Run(14, "{\"pgm\":1}");
         await Run(16);

@@ -8,8 +8,6 @@ public class N5N6Tests
 {
     private const ushort Invalid = 1101;
 
-    private static async Task Ok(Rig rig, Action call) { var r = await rig.Run(call); Assert.True(r.Success == 1, r.Op + ": " + r.Message); }
-
     [Fact]
     public async Task AutoFallsThroughBothProbesAndShowsModelAndFirmware()
     {
@@ -29,9 +27,9 @@ public class N5N6Tests
             await using var rig = await Rig.Start("N5N6", started);
             await rig.Connect("N5N6");
             var b = rig.Bridge;
-            await Ok(rig, () => b.Execute((ushort)DeviceOperation.GetPresets, "{}"));
+            await rig.Ok(() => b.Execute((ushort)DeviceOperation.GetPresets, "{}"));
             Assert.Equal((3, "Lectern"), (b.PresetCount(), b.PresetNameAt(2)));
-            await Ok(rig, () => b.RecallPreset(2));
+            await rig.Ok(() => b.RecallPreset(2));
         }
     }
 
@@ -44,7 +42,7 @@ public class N5N6Tests
         await rig.Connect("N5N6");
         await Rig.Until(() => mode == (ushort)WorkMode.Encode);
         var watch = Stopwatch.StartNew();
-        await Ok(rig, () => rig.Bridge.SetMode("decode"));
+        await rig.Ok(() => rig.Bridge.SetMode("decode"));
         Assert.True(watch.Elapsed.TotalSeconds >= 3);
         Assert.Equal((ushort)WorkMode.Decode, mode);
     }
@@ -55,14 +53,14 @@ public class N5N6Tests
         await using var rig = await Rig.Start("N5N6");
         await rig.Connect("N5N6");
         var b = rig.Bridge;
-        await Ok(rig, () => b.SetN6AudioField("enable", "0"));
-        await Ok(rig, () => b.SetN6AudioField("mute", "1"));
-        await Ok(rig, () => b.SetN6AudioField("samplerate", "44100"));
+        await rig.Ok(() => b.SetN6AudioField("enable", "0"));
+        await rig.Ok(() => b.SetN6AudioField("mute", "1"));
+        await rig.Ok(() => b.SetN6AudioField("samplerate", "44100"));
         Assert.Equal(Invalid, (await rig.Run(() => b.SetN6AudioField("bass", "3"))).Error);
-        await Ok(rig, () => b.SetN6VideoEnabled(1));
-        await Ok(rig, () => b.SetNdiQuality(0, "90"));
-        await Ok(rig, () => b.SetNdiQuality(1, "40"));
-        await Ok(rig, () => b.SetNdiIdentity(1, "Room HX", "studio", "tcp"));
+        await rig.Ok(() => b.SetN6VideoEnabled(1));
+        await rig.Ok(() => b.SetNdiQuality(0, "90"));
+        await rig.Ok(() => b.SetNdiQuality(1, "40"));
+        await rig.Ok(() => b.SetNdiIdentity(1, "Room HX", "studio", "tcp"));
         Assert.Equal(("90", "40", "Room HX"), (b.GetFeedback("HbTargetBitrate"), b.GetFeedback("HxTargetBitrate"), b.GetFeedback("HxChannel")));
     }
 
@@ -72,7 +70,7 @@ public class N5N6Tests
         await using var rig = await Rig.Start("N5N6");
         await rig.Connect("N5N6");
         var b = rig.Bridge;
-        await Ok(rig, () => b.SetResolution("HDMI", "720p60"));
+        await rig.Ok(() => b.SetResolution("HDMI", "720p60"));
         Assert.Contains("\"resolution\":\"720p60\"", b.GetSection("outputs"));
         Assert.Equal(6, b.GetListCount("resolutionChoices"));
         // Not among the choices just read: refused before anything is sent.
@@ -89,7 +87,7 @@ public class N5N6Tests
         var b = rig.Bridge;
         // The entry's label follows the model, so the check waits for the device info.
         await Rig.Until(() => model == "N5");
-        await Ok(rig, () => b.Execute((ushort)DeviceOperation.SetOutput, "{\"output_id\":1,\"type\":\"audio\",\"samplerate\":32000,\"mute\":true}"));
-        await Ok(rig, () => b.SetN6VideoEnabled(0));
+        await rig.Ok(() => b.Execute((ushort)DeviceOperation.SetOutput, "{\"output_id\":1,\"type\":\"audio\",\"samplerate\":32000,\"mute\":true}"));
+        await rig.Ok(() => b.SetN6VideoEnabled(0));
     }
 }

@@ -58,6 +58,12 @@ public sealed class Rig : IAsyncDisposable
         lock (Results) return Results[before];
     }
 
+    /// <summary>Runs a bridge call and asserts that it succeeded.</summary>
+    public async Task Ok(Action call) { var r = await Run(call); Xunit.Assert.True(r.Success == 1, r.Op + ": " + r.Message); }
+
+    /// <summary>Runs a bridge call and asserts that it failed with the error.</summary>
+    public async Task Refused(Action call, ushort error) { var r = await Run(call); Xunit.Assert.True((r.Success, r.Error) == (0, error), r.Op + ": " + r.Error + " " + r.Message); }
+
     public static async Task Until(Func<bool> condition, int timeoutMs = 20000)
     {
         var deadline = DateTime.UtcNow.AddMilliseconds(timeoutMs);

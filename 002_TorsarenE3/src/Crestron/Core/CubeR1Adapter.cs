@@ -42,9 +42,7 @@ namespace Torsaren.E3.Crestron.Core
                     path = "channel/rename"; body = Position(a).Set("name", JsonValue.From(name)); break;
                 default: throw new System.NotSupportedException(op.ToString());
             }
-            var r = new ApiRequest { Path = "/api/recorder/" + path, Method = body == null ? "GET" : "POST", Body = body == null ? null : body.ToString(), ContentType = body == null ? null : "application/json" };
-            if (op != DeviceOperation.Authenticate && !string.IsNullOrEmpty(auth.Token)) r.Headers["Authorization"] = auth.Token;
-            return r;
+            return Authorized(Request("/api/recorder/" + path, body), op, auth, "");
         }
 
         private static JsonValue Position(JsonValue a) { return JsonValue.Object().Set("position", JsonValue.From(E3Adapter.Number(a, "position", 0, 8))); }

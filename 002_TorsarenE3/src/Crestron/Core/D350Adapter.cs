@@ -37,9 +37,7 @@ namespace Torsaren.E3.Crestron.Core
                 case DeviceOperation.RemovePreview: path = "/api/mv/preview/remove"; body = JsonValue.Object().Set("id", Number(a, "preview_id")); break;
                 default: throw new System.NotSupportedException(op.ToString());
             }
-            var r = new ApiRequest { Path = path, Method = body == null ? "GET" : "POST", Body = body == null ? null : body.ToString(), ContentType = body == null ? null : "application/json" };
-            if (op != DeviceOperation.Authenticate && !string.IsNullOrEmpty(auth.Token)) r.Headers["Authorization"] = auth.Token;
-            return r;
+            return Authorized(Request(path, body), op, auth, "");
         }
 
         protected override AdapterResult ParseEnvelope(JsonValue root, int code)
@@ -74,11 +72,6 @@ namespace Torsaren.E3.Crestron.Core
         {
             i.Manufacturer = "Torsaren"; i.Model = d.Get("model").AsString(""); i.Hostname = d.Get("hostname").AsString(""); i.Firmware = d.Get("firmware").AsString("");
             i.HardwareVersion = d.Get("hardware").AsString(""); i.SerialNumber = d.Get("serial").AsString(""); i.UptimeSeconds = d.Get("uptime").NumberValue;
-        }
-        protected override void ReplaceOutputs(JsonValue d, System.Collections.Generic.IList<OutputInfo> o)
-        {
-            o.Clear();
-            foreach (var x in d.ArrayValue) o.Add(new OutputInfo { Id = x.Get("id").AsString(""), Type = x.Get("type").AsString(""), Connected = x.Get("connected").AsBoolean(false), ConfiguredResolution = x.Get("resolution").AsString(""), ActualResolution = x.Get("resolution").AsString("") });
         }
 
         /// <summary>

@@ -5,7 +5,6 @@ namespace Torsaren.E3.Crestron.Core
     public interface IDeviceAdapter
     {
         AdapterFamily Family { get; }
-        CapabilitySet CreateCapabilities(string model);
         ApiRequest Build(DeviceOperation operation, JsonValue arguments, AuthContext auth);
         AdapterResult Parse(DeviceOperation operation, TransportResponse response, AuthContext auth);
         void Apply(DeviceOperation operation, AdapterResult result, CanonicalState state);
@@ -79,8 +78,8 @@ namespace Torsaren.E3.Crestron.Core
         }
 
         /// <summary>
-        /// Records the attempt on the state, then serves the generic reads through the hooks:
-        /// device info, work mode, presets and outputs.
+        /// Records the attempt on the state, then serves the generic reads: device info, work mode
+        /// and presets through the hooks, outputs and the decoder status.
         /// </summary>
         public virtual void Apply(DeviceOperation op, AdapterResult r, CanonicalState s)
         {
@@ -94,13 +93,50 @@ namespace Torsaren.E3.Crestron.Core
                 case DeviceOperation.GetWorkMode: s.Mode = ReadMode(r.Data); break;
                 case DeviceOperation.GetPresets: ReplacePresets(r.Data, s.Presets); break;
                 case DeviceOperation.GetOutputs: ReplaceOutputs(r.Data, s.Outputs); break;
+                case DeviceOperation.GetDecoderStatus: ApplyDecoder(E3Adapter.Copy(r.Data), s); break;
             }
+        }
+
+        /// <summary>
+        /// The decoder status: the source row its window carries (warning included), the status,
+        /// and the preset it last recalled, which confirms a recall.
+        /// </summary>
+        private static void ApplyDecoder(JsonValue d, CanonicalState s)
+        {
+            s.Qsys.Set("decoder", d);
+            JsonValue src = QsysProjection.DecoderSource(d); var dec = s.Decoder;
+            dec.SourceId = src.Get("id").AsString(""); dec.SourceName = src.Get("stream_name").AsString(""); dec.SourceUrl = src.Get("url").AsString("");
+            dec.Online = src.Get("online").AsBoolean(false); dec.SourceType = src.Get("protocol").AsString(""); dec.Resolution = src.Get("resolution").AsString("");
+            dec.FrameRate = src.Get("frame_rate").AsString(""); dec.Codec = src.Get("video_codec").AsString(""); dec.Bitrate = src.Get("video_bitrate").NumberValue;
+            dec.AudioSampling = src.Get("audio_sampling").NumberValue; dec.AudioChannels = src.Get("audio_channels").NumberValue;
+            dec.Status = d.Get("status").AsString(""); dec.Warning = src.Get("warning").AsString("");
+            if (d.Get("preset_id").Kind != JsonKind.Null) foreach (var p in s.Presets) p.Current = p.Id == d.Get("preset_id").AsInt(-1);
+        }
+
+        protected virtual void ReplaceOutputs(JsonValue d, IList<OutputInfo> outputs)
+        {
+            outputs.Clear();
+            foreach (var o in d.ArrayValue)
+                outputs.Add(new OutputInfo { Id = o.Get("id").AsString(""), Type = o.Get("type").AsString(""), Connected = o.Get("connected").AsBoolean(false),
+                    ConfiguredResolution = o.Get("resolution").AsString(""), ActualResolution = o.Get("actual_resolution").AsString("") });
+        }
+
+        protected static ApiRequest Get(string path) { return new ApiRequest { Method = "GET", Path = path }; }
+        protected static ApiRequest Post(string path, JsonValue body) { return new ApiRequest { Method = "POST", Path = path, Body = body.ToString(), ContentType = "application/json" }; }
+
+        /// <summary>Body presence picks the method: a GET without one, else a JSON POST.</summary>
+        protected static ApiRequest Request(string path, JsonValue body) { return body == null ? Get(path) : Post(path, body); }
+
+        /// <summary>Carries the login's token, after the family's scheme, on every request but the login.</summary>
+        protected static ApiRequest Authorized(ApiRequest r, DeviceOperation op, AuthContext auth, string scheme)
+        {
+            if (op != DeviceOperation.Authenticate && !string.IsNullOrEmpty(auth.Token)) r.Headers["Authorization"] = scheme + auth.Token;
+            return r;
         }
 
         protected virtual void ApplyDeviceInfo(JsonValue data, DeviceInfo info) { }
         protected virtual WorkMode ReadMode(JsonValue data) { return WorkMode.Unknown; }
         protected virtual void ReplacePresets(JsonValue data, IList<PresetInfo> presets) { }
-        protected virtual void ReplaceOutputs(JsonValue data, IList<OutputInfo> outputs) { }
 
         protected static AdapterResult Success(JsonValue data)
         {

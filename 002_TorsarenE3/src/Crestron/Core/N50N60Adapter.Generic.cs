@@ -18,9 +18,7 @@ namespace Torsaren.E3.Crestron.Core
             switch (op)
             {
                 case DeviceOperation.SetWorkMode:
-                    var mode = a.Get("mode").AsString("").ToLowerInvariant();
-                    if (mode != "encode" && mode != "decode") throw new System.ArgumentException("Mode must be encode or decode.");
-                    return Post("/api/systemctrl/system/setWorkMode", JsonValue.Object().Set("mode", JsonValue.From(mode)));
+                    return Post("/api/systemctrl/system/setWorkMode", JsonValue.Object().Set("mode", JsonValue.From(a.Get("mode").AsString("").ToLowerInvariant())));
                 case DeviceOperation.GetEncoderStatus: return Get("/api/codec/encoder/status");
                 case DeviceOperation.GetSystemState: return Get("/api/systemctrl/system/state");
                 case DeviceOperation.GetNetwork: return Get("/api/systemctrl/network/config");
@@ -104,17 +102,6 @@ namespace Torsaren.E3.Crestron.Core
                     s.Record.Recording = d.Get("recording").AsBoolean(false); s.Record.StorageReady = d.Get("storage_ready").AsBoolean(false);
                     s.Record.StorageFreeMegabytes = d.Get("free_mb").NumberValue; s.Record.Status = d.Get("status").AsString("");
                     break;
-                case DeviceOperation.GetDecoderStatus:
-                    s.Qsys.Set("decoder", d);
-                    JsonValue src = QsysProjection.DecoderSource(d); var dec = s.Decoder;
-                    dec.SourceId = src.Get("id").AsString(""); dec.SourceName = src.Get("stream_name").AsString(""); dec.SourceUrl = src.Get("url").AsString("");
-                    dec.Online = src.Get("online").AsBoolean(false); dec.SourceType = src.Get("protocol").AsString(""); dec.Resolution = src.Get("resolution").AsString("");
-                    dec.FrameRate = src.Get("frame_rate").AsString(""); dec.Codec = src.Get("video_codec").AsString(""); dec.Bitrate = src.Get("video_bitrate").NumberValue;
-                    dec.AudioSampling = src.Get("audio_sampling").NumberValue; dec.AudioChannels = src.Get("audio_channels").NumberValue;
-                    dec.Status = d.Get("status").AsString(""); dec.Warning = src.Get("warning").AsString("");
-                    // The decoder names the preset it last recalled, so a recall is confirmed by this read.
-                    if (d.Get("preset_id").Kind != JsonKind.Null) foreach (var p in s.Presets) p.Current = p.Id == d.Get("preset_id").AsInt(-1);
-                    break;
                 case DeviceOperation.GetOutputSummary: s.Qsys.Set("outputs", d); break;
                 case DeviceOperation.GetOutputAudio: s.Qsys.Set("outputAudio", d); break;
                 case DeviceOperation.GetOutputResolutions: s.Qsys.Set("resolutionChoices", d); break;
@@ -126,14 +113,6 @@ namespace Torsaren.E3.Crestron.Core
             presets.Clear();
             foreach (var p in d.ArrayValue)
                 presets.Add(new PresetInfo { Id = p.Get("id").AsInt(0), Name = p.Get("name").AsString(""), Current = p.Get("current").AsBoolean(false), SourceId = p.Get("source_id").AsString("") });
-        }
-
-        protected override void ReplaceOutputs(JsonValue d, IList<OutputInfo> outputs)
-        {
-            outputs.Clear();
-            foreach (var o in d.ArrayValue)
-                outputs.Add(new OutputInfo { Id = o.Get("id").AsString(""), Type = o.Get("type").AsString(""), Connected = o.Get("connected").AsBoolean(false),
-                    ConfiguredResolution = o.Get("resolution").AsString(""), ActualResolution = o.Get("actual_resolution").AsString("") });
         }
     }
 }

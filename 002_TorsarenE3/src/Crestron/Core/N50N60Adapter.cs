@@ -24,12 +24,8 @@ namespace Torsaren.E3.Crestron.Core
                 r = Post("/api/systemctrl/users/login", JsonValue.Object().Set("username", a.Get("username")).Set("password", a.Get("password")));
             else r = BuildEncoder(op, a) ?? BuildGeneric(op, a);
             if (r == null) throw new System.NotSupportedException(op.ToString());
-            if (op != DeviceOperation.Authenticate && !string.IsNullOrEmpty(auth.Token)) r.Headers["Authorization"] = auth.Token;
-            return r;
+            return Authorized(r, op, auth, "");
         }
-
-        private static ApiRequest Get(string path) { return new ApiRequest { Method = "GET", Path = path }; }
-        private static ApiRequest Post(string path, JsonValue body) { return new ApiRequest { Method = "POST", Path = path, Body = body.ToString(), ContentType = "application/json" }; }
 
         protected override AdapterResult ParseEnvelope(JsonValue root, int code)
         {

@@ -54,10 +54,7 @@ namespace Torsaren.E3.Crestron.Core
                 case DeviceOperation.SetNdiHxIdentity: path = "/api/ndi/hx"; body = a; break;
                 default: throw new System.NotSupportedException(op.ToString());
             }
-            // Body presence picks the method, as on the E3.
-            var r = new ApiRequest { Path = path, Method = body == null ? "GET" : "POST", Body = body == null ? null : body.ToString(), ContentType = body == null ? null : "application/json" };
-            if (op != DeviceOperation.Authenticate && !string.IsNullOrEmpty(auth.Token)) r.Headers["Authorization"] = "Bearer " + auth.Token;
-            return r;
+            return Authorized(Request(path, body), op, auth, "Bearer ");
         }
 
         /// <summary>
@@ -108,17 +105,6 @@ namespace Torsaren.E3.Crestron.Core
                     e.Bitrate = d.Get("bitrate").NumberValue; e.NdiHighBandwidthActive = d.Get("ndi_hb").AsBoolean(false); e.NdiHxActive = d.Get("ndi_hx").AsBoolean(false);
                     e.Connections = d.Get("connections").NumberValue; e.Status = d.Get("status").AsString("");
                     break;
-                case DeviceOperation.GetDecoderStatus:
-                    s.Qsys.Set("decoder", d);
-                    var w = QsysProjection.Window(d); var src = QsysProjection.DecoderSource(d); var x = s.Decoder;
-                    x.SourceId = src.Get("id").AsString(""); x.SourceName = src.Get("name").AsString(""); x.SourceUrl = src.Get("url").AsString("");
-                    x.Online = src.Get("online").AsBoolean(false); x.SourceType = src.Get("protocol").AsString(""); x.Resolution = src.Get("resolution").AsString("");
-                    x.FrameRate = src.Get("frame_rate").AsString(""); x.Codec = src.Get("codec").AsString(""); x.Bitrate = src.Get("bitrate").NumberValue;
-                    x.AudioSampling = src.Get("audio_sampling").NumberValue; x.AudioChannels = src.Get("audio_channels").NumberValue;
-                    x.Status = w.Get("status").AsString(""); x.Warning = src.Get("warning").AsString("");
-                    // The decoder names the recalled preset; a recall is confirmed by this flag.
-                    if (d.Get("preset_id").Kind != JsonKind.Null) foreach (var p in s.Presets) p.Current = p.Id == d.Get("preset_id").AsInt(-1);
-                    break;
                 case DeviceOperation.GetNdiHbConfig: s.Qsys.Set("hb", d); break;
                 case DeviceOperation.GetNdiHxConfig: s.Qsys.Set("hx", d); break;
                 case DeviceOperation.GetOutputSummary: s.Qsys.Set("outputs", d); break;
@@ -150,14 +136,6 @@ namespace Torsaren.E3.Crestron.Core
                 p.Add(new PresetInfo { Id = id, Name = x.Get(legacy ? "title" : "name").AsString(""), SourceId = x.Get(legacy ? "source" : "source_id").AsString(""),
                     Current = legacy ? id == d.Get("current").AsInt(-1) : x.Get("active").AsBoolean(false) });
             }
-        }
-
-        protected override void ReplaceOutputs(JsonValue d, IList<OutputInfo> o)
-        {
-            o.Clear();
-            foreach (var x in d.ArrayValue)
-                o.Add(new OutputInfo { Id = x.Get("label").AsString(""), Type = x.Get("type").AsString(""), Connected = x.Get("connected").AsBoolean(false),
-                    ConfiguredResolution = x.Get("resolution").AsString(""), ActualResolution = x.Get("actual_resolution").AsString("") });
         }
     }
 }

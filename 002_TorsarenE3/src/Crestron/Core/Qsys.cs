@@ -26,7 +26,7 @@ namespace Torsaren.E3.Crestron.Core
 
     public static partial class QsysOperations
     {
-        private static readonly int[] EncoderReads = { 50, 52, 53, 55, 57, 59, 61, 62, 63, 65, 67 };
+        private static readonly int[] EncoderReads = { 50, 52, 53, 55, 57, 59, 61, 62, 65 };
 
         /// <summary>N50N60 serves its encoder reads; N5N6 only the two NDI configuration reads.</summary>
         public static bool Supports(AdapterFamily family, DeviceOperation op)
@@ -105,7 +105,7 @@ namespace Torsaren.E3.Crestron.Core
                 if (root.Get(node).Kind != JsonKind.Object) return false;
                 runtime.Set(node, root.Get(node));
             }
-            normalized = runtime.Set("received_at", JsonValue.From(now));
+            normalized = runtime.Set("received_at", JsonValue.From((double)now));
             return true;
         }
     }

@@ -7,7 +7,7 @@ namespace Torsaren.E3.Crestron.Core
     /// </summary>
     public sealed class U4Adapter : DeviceAdapterBase, IAuthenticationPolicyAdapter
     {
-        public static readonly string[] OutputIds = new string[] { "USB", "HDMI", "DP" };
+        private static readonly string[] OutputIds = new string[] { "USB", "HDMI", "DP" };
 
         public override AdapterFamily Family { get { return AdapterFamily.U4; } }
         public override CapabilitySet CreateCapabilities(string model)
@@ -48,9 +48,7 @@ namespace Torsaren.E3.Crestron.Core
                     path = "/api/v1/output/4k-owner"; body = JsonValue.Object().Set("interface", a.Get("interface")); break;
                 default: throw new System.NotSupportedException(op.ToString());
             }
-            var r = new ApiRequest { Path = path, Method = body == null ? "GET" : "POST", Body = body == null ? null : body.ToString(), ContentType = body == null ? null : "application/json" };
-            if (op != DeviceOperation.Authenticate && !string.IsNullOrEmpty(auth.Token)) r.Headers["Authorization"] = "Bearer " + auth.Token;
-            return r;
+            return Authorized(Request(path, body), op, auth, "Bearer ");
         }
 
         /// <summary>
@@ -66,7 +64,6 @@ namespace Torsaren.E3.Crestron.Core
             if (a.Get("audio_enable").Kind != JsonKind.Null) body.Set("audio_enable", JsonValue.From(E3Adapter.Boolean(a, "audio_enable")));
             if (op == DeviceOperation.SetOutputAudio) { if (body.ObjectValue.Count < 2) throw new System.ArgumentException("Missing audio_enable."); return body; }
             var resolution = a.Get("resolution"); var color = a.Get("color_sampling");
-            if (id == "USB" && (resolution.Kind != JsonKind.Null || color.Kind != JsonKind.Null)) throw new System.ArgumentException("USB resolution is negotiated by the host.");
             if (resolution.Kind != JsonKind.Null)
             {
                 var value = resolution.AsString("");
@@ -143,17 +140,6 @@ namespace Torsaren.E3.Crestron.Core
                     s.Qsys.Set("deviceRuntime", d); s.Device.UptimeSeconds = d.Get("uptime").NumberValue;
                     s.System.CpuPercent = d.Get("cpu_usage").NumberValue; s.System.MemoryPercent = d.Get("memory_usage").NumberValue; s.System.TemperatureCelsius = d.Get("cpu_temperature").NumberValue;
                     break;
-                case DeviceOperation.GetDecoderStatus:
-                    s.Qsys.Set("decoder", d);
-                    var w = QsysProjection.Window(d); var source = QsysProjection.DecoderSource(d); var dec = s.Decoder;
-                    dec.SourceId = source.Get("id").AsString(""); dec.SourceName = source.Get("name").AsString(""); dec.SourceType = source.Get("type").AsString("");
-                    dec.Online = source.Get("online").AsBoolean(false); dec.Resolution = w.Get("resolution").AsString(""); dec.FrameRate = w.Get("frame_rate").AsString("");
-                    dec.Codec = w.Get("codec").AsString(""); dec.Bitrate = w.Get("bitrate").NumberValue; dec.AudioSampling = w.Get("audio_sampling").NumberValue;
-                    dec.AudioChannels = w.Get("audio_channels").NumberValue; dec.Status = d.Get("status").AsString("");
-                    // RecallPreset is verified by the Current flag of its preset.
-                    var current = d.Get("preset_id").AsInt(-1);
-                    foreach (var p in s.Presets) p.Current = p.Id == current;
-                    break;
             }
         }
 
@@ -168,12 +154,6 @@ namespace Torsaren.E3.Crestron.Core
             presets.Clear();
             foreach (var p in d.ArrayValue)
                 presets.Add(new PresetInfo { Id = p.Get("id").AsInt(0), Name = p.Get("name").AsString(""), Current = p.Get("current").AsBoolean(false), SourceId = p.Get("stream_id").AsString(""), Status = p.Get("status").AsString("") });
-        }
-        protected override void ReplaceOutputs(JsonValue d, System.Collections.Generic.IList<OutputInfo> outputs)
-        {
-            outputs.Clear();
-            foreach (var o in d.ArrayValue)
-                outputs.Add(new OutputInfo { Id = o.Get("id").AsString(""), Type = o.Get("type").AsString(""), Connected = o.Get("connected").AsBoolean(false), ConfiguredResolution = o.Get("resolution").AsString(""), ActualResolution = o.Get("actual_resolution").AsString("") });
         }
     }
 }
