@@ -31,9 +31,8 @@ public sealed class E3Device : StubDevice
         _recordInfo = new JsonObject { ["format"] = "mp4", ["disk_policy"] = "loop", ["file_prefix"] = "E3", ["limit_type"] = "none", ["limit_time"] = 1800, ["limit_size"] = 1024, ["disk_type"] = "usb" };
         foreach (var ch in Channels)
         {
-            int width = 1920, height = 1080;
-            _input[ch] = new JsonObject { ["signal"] = ch == "uvc" ? "none" : "locked", ["width"] = width, ["height"] = height, ["format"] = $"{width}x{height}p30", ["sampling"] = 48000 };
-            _video[ch] = new JsonObject { ["main"] = Bank(4096, width, height), ["sub"] = Bank(1024, 640, 360) };
+            _input[ch] = new JsonObject { ["signal"] = ch == "uvc" ? "none" : "locked", ["width"] = 1920, ["height"] = 1080, ["format"] = "1920x1080p30", ["sampling"] = 48000 };
+            _video[ch] = new JsonObject { ["main"] = Bank(4096, 1920, 1080), ["sub"] = Bank(1024, 640, 360) };
             _streams[ch] = new JsonArray(
                 Stream(ch + "-rtmp", "Program RTMP", "rtmp", "rtmp://live:secret@203.0.113.5/app"),
                 Stream(ch + "-srt", "Backup SRT", "srt", "srt://203.0.113.6:9000"));

@@ -121,7 +121,7 @@ public sealed partial class N50N60Device : StubDevice
                 }
                 return list;
             case "/api/streamer/stream/enable":
-                var chosen = _streams.FirstOrDefault(s => s["id"]?.ToString() == body?["id"]?.ToString()) ?? throw new ArgumentException("Unknown stream.");
+                var chosen = Find(_streams, body?["id"]?.ToString()) ?? throw new ArgumentException("Unknown stream.");
                 chosen["enable"] = body["enable"]?.ToString() == "true"; return new JsonObject();
         }
         if (!path.StartsWith("/api/codec/")) return null;
@@ -141,26 +141,15 @@ public sealed partial class N50N60Device : StubDevice
                 return new JsonObject { ["connections"] = Connections(b), ["bitrate"] = Kbps(b), ["audio_format"] = b == "hb" ? "PCM" : "AAC", ["audio_sampling"] = 48000, ["audio_channels"] = 2 };
             case "audio/encoders":
                 if (!post) return _audioEncoders.DeepClone();
-                var encoder = _audioEncoders.FirstOrDefault(e => e["id"]?.ToString() == body?["audio_id"]?.ToString()) ?? throw new ArgumentException("Unknown audio encoder.");
+                var encoder = Find(_audioEncoders, body?["audio_id"]?.ToString()) ?? throw new ArgumentException("Unknown audio encoder.");
                 var fields = body.DeepClone().AsObject(); fields.Remove("audio_id");
-                return Merge(encoder.AsObject(), fields);
+                return Write(encoder, fields);
         }
         if (!_sections.TryGetValue(tail, out var section)) return null;
-        if (post) return Merge(section, body);
+        if (post) return Write(section, body);
         var copy = section.DeepClone().AsObject();
         if (tail.EndsWith("venc")) copy["started"] = Running(tail == "net/venc" ? "net" : tail[4..6]);
         return copy;
-    }
-
-    /// <summary>Sets each field of the body on the section; a field the section lacks is refused.</summary>
-    private static JsonObject Merge(JsonObject section, JsonNode body)
-    {
-        foreach (var field in body as JsonObject ?? throw new ArgumentException("Body must be a JSON object."))
-        {
-            if (!section.ContainsKey(field.Key)) throw new ArgumentException("Unknown field " + field.Key + ".");
-            section[field.Key] = field.Value?.DeepClone();
-        }
-        return new JsonObject();
     }
 
     private bool Signal => _source == "hdmi";

@@ -16,10 +16,10 @@ public class ProcessorTests
         await using var rig = await Rig.Start("E3");
         await rig.Connect("E3");
         await Rig.Until(() => rig.Bridge.E3Text("info.version.product") == "E3");
-        Assert.Equal(1, (await rig.Run(() => rig.Bridge.E3Rename("E3-HALL"))).Success);
+        await rig.Ok(() => rig.Bridge.E3Rename("E3-HALL"));
         Assert.Equal("E3-HALL", rig.Bridge.E3Text("hostname"));
         rig.Bridge.E3Select(1, 1);
-        Assert.Equal(1, (await rig.Run(() => rig.Bridge.E3ApplyVideo("H265", "VBR", "6000", "1920", "1080", "30", 60))).Success);
+        await rig.Ok(() => rig.Bridge.E3ApplyVideo("H265", "VBR", "6000", "1920", "1080", "30", 60));
     }
 
     [Fact]

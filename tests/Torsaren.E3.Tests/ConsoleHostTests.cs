@@ -12,7 +12,7 @@ namespace Torsaren.E3.Tests;
 public sealed class ConsoleHostTests : IAsyncLifetime
 {
     static readonly string Dll = Path.Combine(AppContext.BaseDirectory, "Torsaren.E3.ConsoleHost.dll");
-    readonly HttpClient http = new();
+    HttpClient http;
     StubServer device;
     Process host;
     string token;
@@ -20,11 +20,15 @@ public sealed class ConsoleHostTests : IAsyncLifetime
     public async Task InitializeAsync()
     {
         device = await StubServer.StartAsync(StubOptions.Parse(new[] { "E3" }));
-        var free = new TcpListener(IPAddress.Loopback, 0); free.Start();
-        int port = ((IPEndPoint)free.LocalEndpoint).Port; free.Stop();
-        host = Process.Start(new ProcessStartInfo("dotnet", $"\"{Dll}\" \"{Path.Combine(AppContext.BaseDirectory, "web")}\" {port}") { RedirectStandardOutput = true });
-        http.BaseAddress = new Uri($"http://127.0.0.1:{port}");
-        await Rig.Until(() => { try { token = JsonNode.Parse(http.GetStringAsync("/api/health").Result)["token"].ToString(); return true; } catch { return false; } });
+        // Another test's server may take the freed port before the host binds it; the host then exits and the next free port is tried.
+        while (token == null)
+        {
+            var free = new TcpListener(IPAddress.Loopback, 0); free.Start();
+            int port = ((IPEndPoint)free.LocalEndpoint).Port; free.Stop();
+            host = Process.Start(new ProcessStartInfo("dotnet", $"\"{Dll}\" \"{Path.Combine(AppContext.BaseDirectory, "web")}\" {port}") { RedirectStandardOutput = true });
+            http = new HttpClient { BaseAddress = new Uri($"http://127.0.0.1:{port}") };
+            await Rig.Until(() => { try { token = JsonNode.Parse(http.GetStringAsync("/api/health").Result)["token"].ToString(); return true; } catch { return host.HasExited; } });
+        }
     }
 
     public async Task DisposeAsync() { host.Kill(true); host.Dispose(); await device.DisposeAsync(); }

@@ -36,9 +36,9 @@ public class N50N60EncoderTests
         Assert.Equal(("H.264", "", "H.264"), (F("hxCodec"), F("hxBitrateBps"), F("netCodec")));
         Assert.Equal(("hdmi", "0", "48000"), (F("inputAudioSource"), F("inputAudioGain"), F("inputAudioSampleRate")));
         Assert.Equal(("50", "45", "54"), (F("cpuPercent"), F("memoryPercent"), F("temperature")));
-        Assert.Equal(1, (await rig.Run(() => b.Execute(58, "{\"enable\":false}"))).Success);
+        await rig.Ok(() => b.Execute(58, "{\"enable\":false}"));
         Assert.Equal(("", "SpeedHQ"), (F("hbBitrateBps"), F("hbCodec")));
-        Assert.Equal(1, (await rig.Run(() => b.SelectVideoInput("sdi"))).Success);
+        await rig.Ok(() => b.SelectVideoInput("sdi"));
         Assert.Equal(("0", "", ""), (F("inputSignal"), F("inputResolution"), F("netConnections")));
         await Rig.Until(() => encoder == (0, "SDI", 0, "idle"));
     }
@@ -48,25 +48,18 @@ public class N50N60EncoderTests
     {
         await using var rig = await Rig.Start("N50N60");
         var b = rig.Bridge;
-        var r = await rig.Run(() => b.SetNetField("gop_length", "30"));
-        Assert.Equal((0, 1102), (r.Success, r.Error));
+        await rig.Refused(() => b.SetNetField("gop_length", "30"), 1102);
         await rig.Connect("Auto");
         await Rig.Until(() => b.GetListCount("audioEncoders") == 2 && b.GetListCount("streams") == 2);
         foreach (Action write in new Action[] { () => b.SetEncodingMode("hx_net"), () => b.SetNdiIdentity(0, "Stage", "studio", "udp"),
             () => b.SetNdiIdentity(1, "Stage HX", "studio", "tcp"), () => b.SetN60VideoField(1, "mode_version", "2"), () => b.SetNdiQuality(0, "100000"),
             () => b.SetNetField("control_rate", "VBR"), () => b.SelectVideoInput("sdi"), () => b.SetAudioInput("line", 46),
             () => b.SetSelectedAudioEncoder(2, 43, "192"), () => b.SetSelectedStream(2, 1), () => b.SetDeviceName("Stage-Encoder") })
-        {
-            r = await rig.Run(write);
-            Assert.True(r.Success == 1, r.Message);
-        }
+            await rig.Ok(write);
         Assert.Equal(("hx_net", "Stage", "Stage HX", "H.265", "100000", "VBR", "sdi", "6"), (b.GetFeedback("encodingMode"), b.GetFeedback("hbChannel"),
             b.GetFeedback("hxChannel"), b.GetFeedback("hxCodec"), b.GetFeedback("hbTargetBitrate"), b.GetMetric("net", "control_rate"), b.GetFeedback("inputSource"), b.GetFeedback("inputAudioGain")));
         Assert.Equal(("192", "true"), (b.GetListField("audioEncoders", 2, "bitrate"), b.GetListField("streams", 2, "enable")));
         foreach (Action refused in new Action[] { () => b.SetN60VideoField(0, "mode_version", "2"), () => b.SetNetField("gop_length", "2.5"), () => b.SetSelectedStream(9, 1) })
-        {
-            r = await rig.Run(refused);
-            Assert.Equal((0, 1101), (r.Success, r.Error));
-        }
+            await rig.Refused(refused, 1101);
     }
 }

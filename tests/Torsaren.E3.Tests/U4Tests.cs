@@ -59,18 +59,18 @@ public class U4Tests
         Assert.Equal(1101, (await rig.Run(() => rig.Bridge.SelectDockOutput(4))).Error);
         rig.Bridge.SelectDockOutput(1);
         Assert.Equal(1102, (await rig.Run(() => rig.Bridge.ApplyDockResolutionSlot(2, 1, ""))).Error);
-        Assert.Equal(1, (await rig.Run(() => rig.Bridge.ApplyDockOutput("3840x2160p60", 0, "4:2:0"))).Success);
+        await rig.Ok(() => rig.Bridge.ApplyDockOutput("3840x2160p60", 0, "4:2:0"));
         // DP is not the 4K owner: choice 2 (3840x2160p60) is refused, choice 6 (1920x1080p50) applies.
         rig.Bridge.SelectDockOutput(3);
         Assert.Equal(1101, (await rig.Run(() => rig.Bridge.ApplyDockResolutionSlot(2, 1, ""))).Error);
-        Assert.Equal(1, (await rig.Run(() => rig.Bridge.ApplyDockResolutionSlot(6, 1, "4:2:2"))).Success);
+        await rig.Ok(() => rig.Bridge.ApplyDockResolutionSlot(6, 1, "4:2:2"));
         rig.Bridge.SelectDockOutput(2);
-        Assert.Equal(1, (await rig.Run(() => rig.Bridge.ApplyDockOutput("3840x2160p60", 1, "4:4:4"))).Success);
+        await rig.Ok(() => rig.Bridge.ApplyDockOutput("3840x2160p60", 1, "4:4:4"));
         lock (resolution) Assert.Equal(("", "1920x1080p50", "3840x2160p60"), (resolution[1], resolution[3], resolution[2]));
         Assert.Equal(1101, (await rig.Run(() => rig.Bridge.SetDockGain("30"))).Error);
-        Assert.Equal(1, (await rig.Run(() => rig.Bridge.SetDockGain("-6.5"))).Success);
+        await rig.Ok(() => rig.Bridge.SetDockGain("-6.5"));
         Assert.Equal("-6.5", gain);
-        Assert.Equal(1, (await rig.Run(() => rig.Bridge.SetU4Audio("DP", 0))).Success);
+        await rig.Ok(() => rig.Bridge.SetU4Audio("DP", 0));
         var phases = Phases(rig);
         var fourK = await rig.Run(() => rig.Bridge.SetDockFourK("dp"));
         Assert.Equal((24, 1), (fourK.Op, fourK.Success));
@@ -90,7 +90,7 @@ public class U4Tests
         await Rig.Until(() => status[3] == "offline");
         Assert.Equal(("online", "online", ""), (status[1], status[2], status[4]));
         Assert.Equal(1101, (await rig.Run(() => rig.Bridge.RecallQuickPreset(4))).Error);
-        Assert.Equal(1, (await rig.Run(() => rig.Bridge.RecallQuickPreset(2))).Success);
+        await rig.Ok(() => rig.Bridge.RecallQuickPreset(2));
         Assert.Equal("CAM-B (Desk)", source);
     }
 }

@@ -82,7 +82,7 @@ namespace Torsaren.E3.Crestron.Core
         private bool ApplyEncoder(DeviceOperation op, JsonValue d, CanonicalState s)
         {
             int n = (int)op;
-            d = JsonValue.Parse(d.ToString());
+            d = E3Adapter.Copy(d);
             switch (op)
             {
                 case DeviceOperation.GetDeviceInfo: case DeviceOperation.GetWorkMode: case DeviceOperation.EnableStream: case DeviceOperation.SetHostname: return true;

@@ -46,7 +46,7 @@ namespace Torsaren.E3.Crestron.Core
                     return readback.Get("encode_mode").Kind != JsonKind.Null && readback.Get("encode_mode").AsString("") == arguments.Get("mode").AsString("");
                 // audio_id picks the list entry whose id it is; the other written fields must be in that entry.
                 case DeviceOperation.SetAudioEncoder:
-                    JsonValue expected = JsonValue.Parse(arguments.ToString()); expected.ObjectValue.Remove("audio_id");
+                    JsonValue expected = E3Adapter.Copy(arguments); expected.ObjectValue.Remove("audio_id");
                     foreach (JsonValue entry in readback.ArrayValue)
                         if (entry.Get("id").AsString("") == arguments.Get("audio_id").AsString("")) return Contains(entry, expected);
                     return false;
