@@ -17,6 +17,9 @@ public class N5N6Tests
         await rig.Connect("Auto");
         await Rig.Until(() => model == "N6" && firmware == "3.1.2");
         Assert.Equal("N5N6", rig.Adapter);
+        // The same configuration again, while online, keeps the adapter the probes found.
+        rig.Bridge.Configure(rig.Device.Endpoint, "admin", "admin", "en", 0, 0, "Auto");
+        await rig.Ok(() => rig.Bridge.RecallPreset(2));
     }
 
     [Fact]

@@ -230,12 +230,14 @@ public sealed class DeviceSession : IDisposable
                     _state.System.MemoryPercent = 0;
                 }
             }
+            // Unknown leaves no adapter, so Connect detects the family by probing. An equivalent
+            // configuration keeps the adapter in use until Disconnect.
+            if (_configuration == null || !_configuration.EquivalentTo(configuration) || !_connectRequested)
+                _adapter = configuration.AdapterOverride == AdapterFamily.Unknown
+                    ? null : AdapterFactory.Create(configuration.AdapterOverride);
             _configuration = configuration;
             _transport.Configure(configuration.Endpoint, configuration.UseHttps,
                 configuration.AllowSelfSignedCertificate);
-            // Unknown leaves no adapter, so Connect detects the family by probing.
-            _adapter = configuration.AdapterOverride == AdapterFamily.Unknown
-                ? null : AdapterFactory.Create(configuration.AdapterOverride);
             return CanonicalError.None;
         }
     }
@@ -333,25 +335,31 @@ public sealed class DeviceSession : IDisposable
 
     public void RefreshCore()
     {
-        if (_state.Capabilities.Supports("E3Encoder")) { RefreshE3(QueuePriority.Normal); return; }
-        if (_state.Capabilities.Supports("RecorderChannels")) { RefreshRecorder(QueuePriority.Normal, true); return; }
-        if (_state.Capabilities.Supports("Multiview")) { RefreshMultiview(QueuePriority.Normal); return; }
-        Execute(DeviceOperation.GetDeviceInfo, JsonValue.Object(), QueuePriority.Normal, "read:device", null);
-        if (_adapter != null && _adapter.Family == AdapterFamily.N5N6)
-            Execute(DeviceOperation.GetFirmware, JsonValue.Object(), QueuePriority.Normal, "read:firmware", null);
-        Execute(DeviceOperation.GetHostname, JsonValue.Object(), QueuePriority.Normal, "read:hostname", null);
-        // PollQsys branches on the work mode, so it waits until the mode read has succeeded and
-        // been applied.
-        Execute(DeviceOperation.GetWorkMode, JsonValue.Object(), QueuePriority.Normal, "read:mode", delegate(DeviceOperation op, AdapterResult result)
+        lock (_sync)
         {
-            if (result.Success) PollQsys(QueuePriority.Low);
-        });
+            if (_state.Capabilities.Supports("E3Encoder")) { RefreshE3(QueuePriority.Normal); return; }
+            if (_state.Capabilities.Supports("RecorderChannels")) { RefreshRecorder(QueuePriority.Normal, true); return; }
+            if (_state.Capabilities.Supports("Multiview")) { RefreshMultiview(QueuePriority.Normal); return; }
+            Execute(DeviceOperation.GetDeviceInfo, JsonValue.Object(), QueuePriority.Normal, "read:device", null);
+            if (_adapter != null && _adapter.Family == AdapterFamily.N5N6)
+                Execute(DeviceOperation.GetFirmware, JsonValue.Object(), QueuePriority.Normal, "read:firmware", null);
+            Execute(DeviceOperation.GetHostname, JsonValue.Object(), QueuePriority.Normal, "read:hostname", null);
+            // PollQsys branches on the work mode, so it waits until the mode read has succeeded and
+            // been applied.
+            Execute(DeviceOperation.GetWorkMode, JsonValue.Object(), QueuePriority.Normal, "read:mode", delegate(DeviceOperation op, AdapterResult result)
+            {
+                if (result.Success) PollQsys(QueuePriority.Low);
+            });
+        }
     }
 
     public void RefreshQsys()
     {
-        if (_adapter == null || !_auth.IsAuthenticated) return;
-        PollQsys(QueuePriority.Normal);
+        lock (_sync)
+        {
+            if (_adapter == null || !_auth.IsAuthenticated) return;
+            PollQsys(QueuePriority.Normal);
+        }
     }
 
     private void PollQsys(QueuePriority priority)
