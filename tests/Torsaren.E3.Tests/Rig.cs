@@ -11,7 +11,7 @@ namespace Torsaren.E3.Tests;
 /// A device stand-in on a free loopback port and an E3RuntimeBridge joined as the ConsoleHost
 /// joins it: E3Runtime.Initialize, then SessionRegistry.Initialize with PortableHttpTransport.
 /// The processor tests link this file with PROCESSOR defined: there the bridge's constructor
-/// initializes the processor E3Runtime, as a SIMPL+ program does, and 001's transport is used.
+/// initializes the processor E3Runtime, as a SIMPL+ program does, and the processor build's transport is used.
 /// </summary>
 public sealed class Rig : IAsyncDisposable
 {
