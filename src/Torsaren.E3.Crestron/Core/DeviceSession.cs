@@ -945,8 +945,7 @@ public sealed class DeviceSession : IDisposable
 
     /// <summary>
     /// Returns the read that confirms a write, or null when the write's own result is reported
-    /// directly. Family capabilities are checked first, and the numbered cases match operations by
-    /// numeric value.
+    /// directly. Family capabilities are checked first.
     /// </summary>
     private DeviceOperation? VerificationFor(DeviceOperation operation)
     {
@@ -961,21 +960,21 @@ public sealed class DeviceSession : IDisposable
                 return DeviceOperation.GetPresets;
             return null;
         }
-        switch ((int)operation)
+        switch (operation)
         {
-            case 51: return DeviceOperation.GetEncodingMode;
-            case 54: return DeviceOperation.GetNdiHbConfig;
-            case 56: return DeviceOperation.GetNdiHxConfig;
-            case 58: return DeviceOperation.GetNdiHbEncoder;
-            case 60: return DeviceOperation.GetNdiHxEncoder;
-            case 64: return DeviceOperation.GetNetEncoder;
-            case 66: return DeviceOperation.GetInputAudio;
-            case 68: return DeviceOperation.GetAudioEncoders;
-            case 69: return DeviceOperation.GetEncoderCapture;
-            case 70: return DeviceOperation.GetHostname;
-            case 72: return DeviceOperation.GetOutputSummary;
-            case 74: return DeviceOperation.GetOutputAudio;
-            case 75: return DeviceOperation.GetDecoderStatus;
+            case DeviceOperation.SetEncodingMode: return DeviceOperation.GetEncodingMode;
+            case DeviceOperation.SetNdiIdentity: return DeviceOperation.GetNdiHbConfig;
+            case DeviceOperation.SetNdiHxIdentity: return DeviceOperation.GetNdiHxConfig;
+            case DeviceOperation.SetNdiHbEncoder: return DeviceOperation.GetNdiHbEncoder;
+            case DeviceOperation.SetNdiHxEncoder: return DeviceOperation.GetNdiHxEncoder;
+            case DeviceOperation.SetNetVideo: return DeviceOperation.GetNetEncoder;
+            case DeviceOperation.SetAudioInput: return DeviceOperation.GetInputAudio;
+            case DeviceOperation.SetAudioEncoder: return DeviceOperation.GetAudioEncoders;
+            case DeviceOperation.SetVideoInput: return DeviceOperation.GetEncoderCapture;
+            case DeviceOperation.SetHostname: return DeviceOperation.GetHostname;
+            case DeviceOperation.SetOutputResolution: return DeviceOperation.GetOutputSummary;
+            case DeviceOperation.SetOutputAudio: return DeviceOperation.GetOutputAudio;
+            case DeviceOperation.SetOutputGain: return DeviceOperation.GetDecoderStatus;
         }
         if (operation == DeviceOperation.SetWorkMode) return DeviceOperation.GetWorkMode;
         if (operation == DeviceOperation.SelectSource || operation == DeviceOperation.RecallPreset)
@@ -1000,18 +999,18 @@ public sealed class DeviceSession : IDisposable
         if (operation == DeviceOperation.SetOutput && _state.Capabilities.Supports("SingleWindowDock")) return DeviceOperation.GetOutputs;
         if (operation == DeviceOperation.SetOutput && _adapter.Family == AdapterFamily.N50N60) return DeviceOperation.GetOutputAudio;
         if (operation == DeviceOperation.SetOutput && _adapter.Family == AdapterFamily.N5N6) return DeviceOperation.GetOutputs;
-        switch ((int)operation)
+        switch (operation)
         {
-            case 19: return DeviceOperation.GetPresets;
-            case 54: return DeviceOperation.GetNdiHbConfig;
-            case 56: return DeviceOperation.GetNdiHxConfig;
-            case 58: return DeviceOperation.GetNdiHbEncoder;
-            case 60: return DeviceOperation.GetNdiHxEncoder;
-            case 64: return DeviceOperation.GetNetEncoder;
-            case 66: return DeviceOperation.GetInputAudio;
-            case 68: return DeviceOperation.GetAudioEncoders;
-            case 72: return DeviceOperation.GetOutputSummary;
-            case 74: return DeviceOperation.GetOutputAudio;
+            case DeviceOperation.RecallPreset: return DeviceOperation.GetPresets;
+            case DeviceOperation.SetNdiIdentity: return DeviceOperation.GetNdiHbConfig;
+            case DeviceOperation.SetNdiHxIdentity: return DeviceOperation.GetNdiHxConfig;
+            case DeviceOperation.SetNdiHbEncoder: return DeviceOperation.GetNdiHbEncoder;
+            case DeviceOperation.SetNdiHxEncoder: return DeviceOperation.GetNdiHxEncoder;
+            case DeviceOperation.SetNetVideo: return DeviceOperation.GetNetEncoder;
+            case DeviceOperation.SetAudioInput: return DeviceOperation.GetInputAudio;
+            case DeviceOperation.SetAudioEncoder: return DeviceOperation.GetAudioEncoders;
+            case DeviceOperation.SetOutputResolution: return DeviceOperation.GetOutputSummary;
+            case DeviceOperation.SetOutputAudio: return DeviceOperation.GetOutputAudio;
         }
         return null;
     }

@@ -26,13 +26,15 @@ namespace Torsaren.E3.Crestron.Core
 
     public static partial class QsysOperations
     {
-        private static readonly int[] EncoderReads = { 50, 52, 53, 55, 57, 59, 61, 62, 65 };
+        private static readonly DeviceOperation[] EncoderReads = { DeviceOperation.GetEncodingMode, DeviceOperation.GetEncoderCapture,
+            DeviceOperation.GetNdiHbConfig, DeviceOperation.GetNdiHxConfig, DeviceOperation.GetNdiHbEncoder, DeviceOperation.GetNdiHxEncoder,
+            DeviceOperation.GetNdiHbStatus, DeviceOperation.GetNdiHxStatus, DeviceOperation.GetInputAudio };
 
         /// <summary>N50N60 serves its encoder reads; N5N6 only the two NDI configuration reads.</summary>
         public static bool Supports(AdapterFamily family, DeviceOperation op)
         {
             if (family == AdapterFamily.N5N6) return op == DeviceOperation.GetNdiHbConfig || op == DeviceOperation.GetNdiHxConfig;
-            return family == AdapterFamily.N50N60 && System.Array.IndexOf(EncoderReads, (int)op) >= 0;
+            return family == AdapterFamily.N50N60 && System.Array.IndexOf(EncoderReads, op) >= 0;
         }
 
         public static bool Verify(DeviceOperation op, JsonValue arguments, JsonValue readback, CanonicalState state)

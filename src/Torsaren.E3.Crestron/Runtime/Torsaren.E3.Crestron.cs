@@ -359,16 +359,15 @@ namespace Torsaren.E3.Crestron.Runtime
     private string _dockOutput="USB";
     public void SelectDockOutput(ushort slot)
     {
-      // Failures here are reported under operation number 22, the same number ApplyDockOutput
-      // sends.
-      if(slot<1 || slot>3) { ReportOperationFailure(22,CanonicalError.InvalidParameter,"Output selection must be 1=USB, 2=HDMI or 3=DP."); return; }
+      // Failures here are reported under SetOutput, the operation ApplyDockOutput sends.
+      if(slot<1 || slot>3) { ReportOperationFailure((ushort)DeviceOperation.SetOutput,CanonicalError.InvalidParameter,"Output selection must be 1=USB, 2=HDMI or 3=DP."); return; }
       _dockOutput=new string[]{"USB","HDMI","DP"}[slot-1];
       if(_bridge.Session!=null) PublishDock(_bridge.Session.State);
     }
     public void ApplyDockOutput(string resolution,ushort audio,string color)
     {
       // DockReady reports its own failure, so this method just returns.
-      if(!DockReady(22)) return;
+      if(!DockReady((ushort)DeviceOperation.SetOutput)) return;
       JsonValue args=JsonValue.Object().Set("id",JsonValue.From(_dockOutput))
         .Set("audio_enable",JsonValue.From(audio!=0));
       // USB sends only id and audio_enable. Resolution goes only to HDMI and DP, and color
@@ -378,34 +377,34 @@ namespace Torsaren.E3.Crestron.Runtime
         args.Set("resolution",JsonValue.From(resolution));
         if(!string.IsNullOrEmpty(color)) args.Set("color_sampling",JsonValue.From(color));
       }
-      Execute(22,args.ToString());
+      Execute((ushort)DeviceOperation.SetOutput,args.ToString());
     }
     public void SetDockGain(string gain)
     {
-      if(!DockReady(75)) return;
+      if(!DockReady((ushort)DeviceOperation.SetOutputGain)) return;
       double value;
       // Parsed with the invariant culture, so "-6.5" is read the same on every locale. NaN and
       // infinity are rejected even though they parse.
       if(!double.TryParse(gain,NumberStyles.Float,CultureInfo.InvariantCulture,out value)
           || double.IsNaN(value) || double.IsInfinity(value) || value<-40 || value>20)
-      { ReportOperationFailure(75,CanonicalError.InvalidParameter,"Gain must be a number from -40 to +20 dB."); return; }
-      Execute(75,JsonValue.Object().Set("gain",JsonValue.From(value)).ToString());
+      { ReportOperationFailure((ushort)DeviceOperation.SetOutputGain,CanonicalError.InvalidParameter,"Gain must be a number from -40 to +20 dB."); return; }
+      Execute((ushort)DeviceOperation.SetOutputGain,JsonValue.Object().Set("gain",JsonValue.From(value)).ToString());
     }
     public void SetDockFourK(string target)
     {
       // A null target becomes "". The value is upper-cased, so "hdmi" and "HDMI" send the same
       // interface.
-      if(DockReady(24)) Execute(24,JsonValue.Object().Set("interface",JsonValue.From((target??"").ToUpperInvariant())).ToString());
+      if(DockReady((ushort)DeviceOperation.SetFourKOwner)) Execute((ushort)DeviceOperation.SetFourKOwner,JsonValue.Object().Set("interface",JsonValue.From((target??"").ToUpperInvariant())).ToString());
     }
     public void ApplyDockResolutionSlot(ushort slot,ushort audio,string color)
     {
-      if(!DockReady(22)) return;
+      if(!DockReady((ushort)DeviceOperation.SetOutput)) return;
       // USB is refused before the choices are read, so a USB selection never sends a resolution.
-      if(_dockOutput=="USB") { ReportOperationFailure(22,CanonicalError.Unsupported,"USB resolution is negotiated by the host."); return; }
+      if(_dockOutput=="USB") { ReportOperationFailure((ushort)DeviceOperation.SetOutput,CanonicalError.Unsupported,"USB resolution is negotiated by the host."); return; }
       JsonValue choices=_bridge.Session.State.Qsys.Get("resolutionChoices");
       // Slot is a 1-based index into the reported resolutionChoices. For example, slot 3 applies
       // the id of the third choice.
-      if(slot<1 || slot>choices.ArrayValue.Count) { ReportOperationFailure(22,CanonicalError.InvalidParameter,"Select a reported resolution row."); return; }
+      if(slot<1 || slot>choices.ArrayValue.Count) { ReportOperationFailure((ushort)DeviceOperation.SetOutput,CanonicalError.InvalidParameter,"Select a reported resolution row."); return; }
       ApplyDockOutput(choices.ArrayValue[slot-1].Get("id").AsString(""),audio,color);
     }
     private bool DockReady(ushort operation)
@@ -629,7 +628,7 @@ namespace Torsaren.E3.Crestron.Runtime
 
     public void E3ApplyVideo(string codec,string rateControl,string bitrate,string width,string height,string fps,ushort gop)
     {
-      if(!E3CheckSelection(102)) return;
+      if(!E3CheckSelection((ushort)DeviceOperation.E3SetVideo)) return;
       int bitrateValue,widthValue,heightValue;
       // Bitrate, width and height must parse as integers before anything is sent. fps is sent as
       // text.
@@ -1158,13 +1157,14 @@ namespace Torsaren.E3.Crestron.Runtime
       bool n5=_bridge.Session!=null && _bridge.Session.State.Adapter==AdapterFamily.N5N6;
       // The operation number and field depend on the adapter family: "quality" for N5N6 and
       // "target_bitrate" for the others. Without a session the non-N5N6 pair is used.
-      ushort operation=n5 ? (hx!=0 ? (ushort)56 : (ushort)54) : (hx!=0 ? (ushort)60 : (ushort)58);
+      ushort operation=n5 ? (hx!=0 ? (ushort)DeviceOperation.SetNdiHxIdentity : (ushort)DeviceOperation.SetNdiIdentity)
+        : (hx!=0 ? (ushort)DeviceOperation.SetNdiHxEncoder : (ushort)DeviceOperation.SetNdiHbEncoder);
       SetScalarControl(operation,n5 ? "quality" : "target_bitrate",value,false,false);
     }
 
     public void SetN60VideoField(ushort hx,string field,string value)
     {
-      ushort operation=hx!=0 ? (ushort)60 : (ushort)58;
+      ushort operation=hx!=0 ? (ushort)DeviceOperation.SetNdiHxEncoder : (ushort)DeviceOperation.SetNdiHbEncoder;
       if(!ControlFamily(AdapterFamily.N50N60,operation))
         return;
       // color_depth and yuv are accepted for both encoders. mode_version and hx_version are
