@@ -638,7 +638,7 @@ namespace Torsaren.E3.Crestron.Runtime
         .Set("codec",JsonValue.From(codec)).Set("rateControl",JsonValue.From(rateControl))
         .Set("bitrate",JsonValue.From(bitrateValue)).Set("width",JsonValue.From(widthValue))
         .Set("height",JsonValue.From(heightValue)).Set("fps",JsonValue.From(fps))
-        .Set("gop",JsonValue.From((int)gop)).ToString());
+        .Set("gop",JsonValue.From(gop)).ToString());
     }
     public void E3Stream(ushort row,ushort start)
     {
@@ -659,7 +659,7 @@ namespace Torsaren.E3.Crestron.Runtime
     public void E3ApplyRecordSettings(string format,string prefix,string split,ushort limit)
     {
       Execute((ushort)DeviceOperation.E3SetRecordSettings,JsonValue.Object().Set("format",JsonValue.From(format))
-        .Set("prefix",JsonValue.From(prefix)).Set("split",JsonValue.From(split)).Set("limit",JsonValue.From((int)limit)).ToString());
+        .Set("prefix",JsonValue.From(prefix)).Set("split",JsonValue.From(split)).Set("limit",JsonValue.From(limit)).ToString());
     }
     public void E3Rename(string name)
     {
@@ -680,7 +680,7 @@ namespace Torsaren.E3.Crestron.Runtime
         pendingMode=mode; pendingReboot=false;
         // The confirmation window is 30 seconds from the request. For example, a request at 1000 s
         // expires at 1030 s.
-        confirmationExpires=(long)new SystemClock().UnixSeconds+30;
+        confirmationExpires=new SystemClock().UnixSeconds+30;
       }
       catch { ReportOperationFailure((ushort)DeviceOperation.E3WorkingMode,CanonicalError.InvalidParameter,"Invalid input mode."); }
     }
@@ -688,12 +688,12 @@ namespace Torsaren.E3.Crestron.Runtime
     {
       // Only one request can be pending. A reboot request replaces a pending mode change.
       pendingReboot=true; pendingMode="";
-      confirmationExpires=(long)new SystemClock().UnixSeconds+30;
+      confirmationExpires=new SystemClock().UnixSeconds+30;
     }
     public ushort E3ConfirmationPending()
     {
       // The expiry second itself still counts as pending. A zero expiry means nothing is pending.
-      return Flag(confirmationExpires>=(long)new SystemClock().UnixSeconds && confirmationExpires>0);
+      return Flag(confirmationExpires>=new SystemClock().UnixSeconds && confirmationExpires>0);
     }
     public void E3Cancel() { pendingMode=""; pendingReboot=false; confirmationExpires=0; }
     public void E3Confirm()
@@ -759,7 +759,7 @@ namespace Torsaren.E3.Crestron.Runtime
     }
     private JsonValue Target()
     {
-      return JsonValue.Object().Set("output_id",JsonValue.From(_canvasOutput)).Set("pos_id",JsonValue.From((int)_canvasPosition));
+      return JsonValue.Object().Set("output_id",JsonValue.From(_canvasOutput)).Set("pos_id",JsonValue.From(_canvasPosition));
     }
     public void TakeSource(string streamId)
     {
@@ -767,11 +767,11 @@ namespace Torsaren.E3.Crestron.Runtime
     }
     public void TakePreview(ushort previewId)
     {
-      Execute((ushort)DeviceOperation.TakePreview,Target().Set("preview_id",JsonValue.From((int)previewId)).ToString());
+      Execute((ushort)DeviceOperation.TakePreview,Target().Set("preview_id",JsonValue.From(previewId)).ToString());
     }
     public void ApplyLayout(ushort layoutId)
     {
-      Execute((ushort)DeviceOperation.ApplyLayout,Target().Set("layout_id",JsonValue.From((int)layoutId)).ToString());
+      Execute((ushort)DeviceOperation.ApplyLayout,Target().Set("layout_id",JsonValue.From(layoutId)).ToString());
     }
     public void ClearCanvasWindow()
     {
@@ -783,7 +783,7 @@ namespace Torsaren.E3.Crestron.Runtime
     }
     public void RemovePreviewEntry(ushort previewId)
     {
-      Execute((ushort)DeviceOperation.RemovePreview,JsonValue.Object().Set("preview_id",JsonValue.From((int)previewId)).ToString());
+      Execute((ushort)DeviceOperation.RemovePreview,JsonValue.Object().Set("preview_id",JsonValue.From(previewId)).ToString());
     }
 
     public void SelectMultiviewRow(ushort kind,ushort slot)
@@ -1018,7 +1018,7 @@ namespace Torsaren.E3.Crestron.Runtime
       for(int i=0;present && i<state.Presets.Count;i++) if(state.Presets[i].Current) { active=state.Presets[i]; break; }
 
       TorsarenPresetPageCallback page=PresetPageCallback;
-      if(page!=null) page((ushort)_presetPage,(ushort)pages,
+      if(page!=null) page(_presetPage,(ushort)pages,
         present ? Word(state.Presets.Count) : (ushort)0,
         active==null ? (ushort)0 : Word(active.Id),Flag(active!=null),
         active==null ? string.Empty : Safe(active.Name));
@@ -1230,7 +1230,7 @@ namespace Torsaren.E3.Crestron.Runtime
       JsonValue mapping=JsonValue.Array();
       for(int i=0;i<channels.Length;i++)
         mapping.ArrayValue.Add(JsonValue.Object().Set("output_channel",JsonValue.From(i+1))
-          .Set("source_channel",JsonValue.From((int)channels[i])));
+          .Set("source_channel",JsonValue.From(channels[i])));
       Execute((ushort)DeviceOperation.SetOutputAudio,
         JsonValue.Object().Set("hdmi_channels_mapping",mapping).ToString());
     }
@@ -1252,8 +1252,8 @@ namespace Torsaren.E3.Crestron.Runtime
       // A separate copy is built by parsing the stored mapping's text, so the edits below do not
       // change the stored state.
       JsonValue mapping=JsonValue.Parse(current.ToString());
-      mapping.ArrayValue[0].Set("source_channel",JsonValue.From((int)left));
-      mapping.ArrayValue[1].Set("source_channel",JsonValue.From((int)right));
+      mapping.ArrayValue[0].Set("source_channel",JsonValue.From(left));
+      mapping.ArrayValue[1].Set("source_channel",JsonValue.From(right));
       Execute((ushort)DeviceOperation.SetOutputAudio,
         JsonValue.Object().Set("line_out_channels_mapping",mapping).ToString());
     }
@@ -1381,7 +1381,7 @@ namespace Torsaren.E3.Crestron.Runtime
     }
     public void CubeSetLayout(ushort count)
     {
-      Execute((ushort)DeviceOperation.ApplyLayout,JsonValue.Object().Set("count",JsonValue.From((int)count)).ToString());
+      Execute((ushort)DeviceOperation.ApplyLayout,JsonValue.Object().Set("count",JsonValue.From(count)).ToString());
     }
     /// <summary>
     /// Queues two separate operations, each reported through OperationCallback on its own.
