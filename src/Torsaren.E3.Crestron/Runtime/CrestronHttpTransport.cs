@@ -75,10 +75,6 @@ namespace Torsaren.E3.Crestron.Runtime
         public void Abort()
         {
             StopRealtime();
-            lock (_sync)
-            {
-                bool disposed = _disposed;
-            }
         }
 
         public void Dispose()
