@@ -1332,12 +1332,12 @@ public sealed class DeviceSession : IDisposable
                     // number. HDMI above 1920x1080 allows at most 30.
                     if (f != "auto" && f != "half")
                     {
-                        int rate2;
-                        if (!int.TryParse(f, System.Globalization.NumberStyles.Integer, System.Globalization.CultureInfo.InvariantCulture, out rate2) ||
-                            rate2 < 1 || rate2 > 60) throw new ArgumentException();
-                        if (ch == "hdmi" && (width > 1920 || height > 1080) && rate2 > 30)
+                        int frameRate;
+                        if (!int.TryParse(f, System.Globalization.NumberStyles.Integer, System.Globalization.CultureInfo.InvariantCulture, out frameRate) ||
+                            frameRate < 1 || frameRate > 60) throw new ArgumentException();
+                        if (ch == "hdmi" && (width > 1920 || height > 1080) && frameRate > 30)
                             throw new ArgumentException();
-                        fps = JsonValue.From(rate2);
+                        fps = JsonValue.From(frameRate);
                     }
                     JsonValue o = JsonValue.Object();
                     // Starts from the device's current values, so keys not set here are written

@@ -1818,13 +1818,11 @@ namespace Torsaren.E3.Crestron.Runtime
       }
       // Input sizes prefer src_xRes and src_yRes, then width and height, then xRes and yRes. For
       // example, 1920 and 1080 give "1920x1080".
-      string predicateWidth=FirstTelemetry(data,input?"src_xRes":"xRes","width","xRes");
-      string predicateHeight=FirstTelemetry(data,input?"src_yRes":"yRes","height","yRes");
-      if(predicateWidth.Length>0 && predicateHeight.Length>0)
-        return predicateWidth+"x"+predicateHeight;
-      return input
-        ? FirstTelemetry(data,"input_resolution","src_resolution","resolution")
-        : FirstTelemetry(data,"resolution","actual_resolution");
+      string inputWidth=FirstTelemetry(data,"src_xRes","width","xRes");
+      string inputHeight=FirstTelemetry(data,"src_yRes","height","yRes");
+      if(inputWidth.Length>0 && inputHeight.Length>0)
+        return inputWidth+"x"+inputHeight;
+      return FirstTelemetry(data,"input_resolution","src_resolution","resolution");
     }
     private static string SuppressWithoutSignal(JsonValue input,string value)
     {
