@@ -111,11 +111,11 @@ namespace Torsaren.E3.Crestron.Runtime
     {
       // Counts are clamped before the cast to ushort, so 70000 presets report 65535 instead of
       // wrapping to 4464.
-      return _bridge.Session==null ? (ushort)0 : (ushort)Math.Min(65535,_bridge.Session.State.Presets.Count);
+      return _bridge.Session==null ? (ushort)0 : (ushort)Math.Min(ushort.MaxValue,_bridge.Session.State.Presets.Count);
     }
     public ushort OutputCount()
     {
-      return _bridge.Session==null ? (ushort)0 : (ushort)Math.Min(65535,_bridge.Session.State.Outputs.Count);
+      return _bridge.Session==null ? (ushort)0 : (ushort)Math.Min(ushort.MaxValue,_bridge.Session.State.Outputs.Count);
     }
     public string FourKOwner() { return _bridge.Session==null ? string.Empty : Safe(_bridge.Session.State.FourKOutputId); }
     public void RecallPreset(ushort id)
@@ -329,8 +329,8 @@ namespace Torsaren.E3.Crestron.Runtime
     {
       if(value<=0)
         return 0;
-      if(value>=0xffff)
-        return 0xffff;
+      if(value>=ushort.MaxValue)
+        return ushort.MaxValue;
       return (ushort)value;
     }
 
@@ -551,7 +551,7 @@ namespace Torsaren.E3.Crestron.Runtime
     {
       // Steps stay within 1..65535. The page is clamped to the actual page count when read through
       // E3CurrentPage.
-      E3Page(next!=0 ? (ushort)Math.Min(65535,e3Page+1) : (ushort)Math.Max(1,e3Page-1));
+      E3Page(next!=0 ? (ushort)Math.Min(ushort.MaxValue,e3Page+1) : (ushort)Math.Max(1,e3Page-1));
     }
 
     private JsonValue E3Value(string path)
@@ -1377,7 +1377,7 @@ namespace Torsaren.E3.Crestron.Runtime
     }
     public void CubeStepPage(ushort next)
     {
-      CubeSetPage(next!=0?(ushort)Math.Min(65535,_cubePage+1):(ushort)Math.Max(1,_cubePage-1));
+      CubeSetPage(next!=0?(ushort)Math.Min(ushort.MaxValue,_cubePage+1):(ushort)Math.Max(1,_cubePage-1));
     }
     public void CubeSetLayout(ushort count)
     {
@@ -1436,7 +1436,7 @@ namespace Torsaren.E3.Crestron.Runtime
       RecorderState r=s.Recorder; bool status=ready && r.StatusValid, channels=ready && r.ChannelsValid;
       if(CubeRecordCallback!=null)
         CubeRecordCallback(Flag(status),Flag(status && s.Record.Recording),Flag(status && r.Saving),Flag(channels),
-          channels ? Word(r.ChannelCount) : (ushort)0,ready && r.Mode>=0 ? Word(r.Mode) : (ushort)0xffff);
+          channels ? Word(r.ChannelCount) : (ushort)0,ready && r.Mode>=0 ? Word(r.Mode) : ushort.MaxValue);
       for(int i=0;CubeChannelCallback!=null && i<9;i++)
       {
         JsonValue row=channels ? CubeR1Adapter.Channel(r.Channels,i) : JsonValue.Null();
